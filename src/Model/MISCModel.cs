@@ -1,0 +1,10 @@
+namespace Scheduler.Model
+{
+    /* class for scheduler miscellaneous model */
+    class MISCModel
+    {
+        public MISCModel()
+        {
+        }
+    }
+}

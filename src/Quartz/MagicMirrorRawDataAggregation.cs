@@ -1,0 +1,31 @@
+using System;
+using Quartz;
+using Scheduler.Helper;
+using Scheduler.Model;
+using Scheduler.Service;
+
+namespace Scheduler.Quartz
+{
+    /// <summary>
+    /// The aggregation window can take time to run, so overlapping runs of this job are blocked.
+    /// </summary>
+    [DisallowConcurrentExecution]
+    public class MagicMirrorRawDataAggregation : IJob
+    {
+        void IJob.Execute(IJobExecutionContext context)
+        {
+            // Skipped entirely in debug builds.
+            if (!Utility.IsDebug()) JobPerformService.PerformGeneralJob(TriggerMagicMirrorRawDataAggregationAPI);
+        }
+
+        private ResponseVM TriggerMagicMirrorRawDataAggregationAPI()
+        {
+            // Re-aggregates a rolling window from three days before today (UTC) up to today's UTC
+            // midnight. The dates are concatenated using the current culture's format without URL
+            // encoding.
+            var url = Utility.RCCPUrl + "/api/action/AggregateMagicMirrorEventLog?startDate=" + DateTime.UtcNow.Date.AddDays(-3) + "&endDate=" +
+                      DateTime.UtcNow.Date;
+            return Utility.PostUsingAPICall<ResponseVM>(url);
+        }
+    }
+}
