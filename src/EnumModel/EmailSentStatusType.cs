@@ -1,14 +1,14 @@
 namespace Scheduler.EnumModel
 {
     /// <summary>
-    /// Lifecycle of a queued e-mail; the spelling Unsend is part of the enum name.
+    /// Lifecycle of a queued e-mail.
     /// </summary>
     public enum EmailSentStatusType
     {
-        Unsend,
-        Sending,
+        NotSent,
+        SendingNow,
         Sent,
-        Retrying,
+        Resending,
         Failed
     }
 }

@@ -332,7 +332,7 @@ namespace Scheduler.Helper
             LogWriter(method, isTry, ex, directory);
         }
 
-        public static void LogWriter(string method, int isTry, Exception exception = null, string directory = null, object exceptionObj = null, bool append = true)
+        public static void LogWriter(string method, int isTry = LogAction.PerformJob, Exception exception = null, string directory = null, object exceptionObj = null, bool append = true)
         {
             directory = directory.DefaultStringIfNullOrEmpty("FunctionLog");
             string FolderPath = SchedulerBinDirectory() + directory + "\\";
@@ -379,6 +379,11 @@ namespace Scheduler.Helper
             }
             catch { }
         }
+
+        /// <summary>
+        /// The isTry value for a log that is always written once the work is done.
+        /// </summary>
+        public const int AlwaysWriteLogByCategory = LogAction.PerformJobCompleted;
 
         public static bool IsDebug()
         {

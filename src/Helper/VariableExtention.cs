@@ -1,7 +1,5 @@
 using Scheduler.DatabaseModel;
 using Scheduler.EnumModel;
-using Scheduler.Helper.Linq;
-using Scheduler.Helper.Linq.SQLParsingService;
 using Scheduler.Model;
 using Newtonsoft.Json;
 using System;
@@ -15,8 +13,6 @@ using System.Reflection.Emit;
 using System.Xml.Serialization;
 using Scheduler.Service;
 using System.IO.Compression;
-using Scheduler.Helper.Linq.Odata;
-using Scheduler.Helper.Linq.Model;
 using Newtonsoft.Json.Linq;
 using System.Runtime.Remoting.Messaging;
 using NodaTime.TimeZones;

@@ -4,7 +4,7 @@ using Scheduler.Service;
 using Quartz;
 using System.Collections.Generic;
 using System.IO;
-using Scheduler.Model.BrickstreamCountingDataModel;
+using static Scheduler.Model.BrickstreamCountingDataModel;
 using System.Net.Http;
 using Newtonsoft.Json;
 using System;
@@ -27,7 +27,7 @@ namespace Scheduler.Quartz
         /// then removes empty folders. Every exception is logged here, so a failing run never
         /// reaches the scheduler.
         /// </summary>
-        void IJob.Execute(IJobExecutionContext context)
+        async System.Threading.Tasks.Task IJob.Execute(IJobExecutionContext context)
         {
             string jobName = this.GetType().Name;
             try

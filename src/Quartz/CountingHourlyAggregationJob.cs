@@ -11,7 +11,7 @@ namespace Scheduler.Quartz
         /// The procedures run in this fixed order, each as a separate DB job. Minute and area
         /// aggregation come before the hourly steps.
         /// </summary>
-        void IJob.Execute(IJobExecutionContext context)
+        async System.Threading.Tasks.Task IJob.Execute(IJobExecutionContext context)
         {
             JobPerformService.PerformDBJob(CountingMinuteAggregation);
             JobPerformService.PerformDBJob(AreaAggregation);

@@ -9,7 +9,7 @@ namespace Scheduler.Quartz
      PersistJobDataAfterExecution]
     internal class DataMigration : IJob
     {
-        void IJob.Execute(IJobExecutionContext context)
+        async System.Threading.Tasks.Task IJob.Execute(IJobExecutionContext context)
         {
             // Seeding runs before migration, and each call is wrapped separately by
             // PerformGeneralJob. Both always report success, because the API response is ignored.

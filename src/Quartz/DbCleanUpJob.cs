@@ -14,7 +14,7 @@ namespace Scheduler.Quartz
     [DisallowConcurrentExecution]
     internal class CleanUpLogsJob : IJob
     {
-        public void Execute(IJobExecutionContext context)
+        public async System.Threading.Tasks.Task Execute(IJobExecutionContext context)
         {
             JobPerformService.PerformDBJob(CleanUpLogs);
         }
@@ -46,7 +46,7 @@ namespace Scheduler.Quartz
     [DisallowConcurrentExecution]
     internal class CleanUpWifiDataJob : IJob
     {
-        public void Execute(IJobExecutionContext context)
+        public async System.Threading.Tasks.Task Execute(IJobExecutionContext context)
         {
             JobPerformService.PerformDBJob(CleanUpWifiData);
         }
@@ -68,7 +68,7 @@ namespace Scheduler.Quartz
     [DisallowConcurrentExecution]
     internal class CleanUpCountingDataJob : IJob
     {
-        public void Execute(IJobExecutionContext context)
+        public async System.Threading.Tasks.Task Execute(IJobExecutionContext context)
         {
             JobPerformService.PerformDBJob(CleanUpCountingData);
         }
@@ -94,7 +94,7 @@ namespace Scheduler.Quartz
     [DisallowConcurrentExecution]
     internal class DailyMISCMaintenanceJob : IJob
     {
-        public void Execute(IJobExecutionContext context)
+        public async System.Threading.Tasks.Task Execute(IJobExecutionContext context)
         {
             JobPerformService.PerformDBJob(DailyMISCMaintenance);
         }

@@ -8,7 +8,7 @@ namespace Scheduler.Quartz
     [DisallowConcurrentExecution]
     public class HealthCheckNotification : IJob
     {
-        public void Execute(IJobExecutionContext context)
+        public async System.Threading.Tasks.Task Execute(IJobExecutionContext context)
         {
             // Skipped entirely in debug builds, so local runs never trigger real notifications.
             if(!Utility.IsDebug())

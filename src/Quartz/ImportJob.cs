@@ -17,7 +17,7 @@ namespace Scheduler.Quartz
         /// <summary>
         /// Reads JobId from the job data map; nothing runs in debug builds.
         /// </summary>
-        public void Execute(IJobExecutionContext context)
+        public async System.Threading.Tasks.Task Execute(IJobExecutionContext context)
         {
             if (!Utility.IsDebug())
             {

@@ -14,7 +14,7 @@ namespace Scheduler.Quartz
     /// </summary>
     class DeleteHalfYearData : IJob
     {
-        void IJob.Execute(IJobExecutionContext context)
+        async System.Threading.Tasks.Task IJob.Execute(IJobExecutionContext context)
         {
             DirectoryInfo adminFolder = new DirectoryInfo(@"C:\brickstream-processed-backup\");
             //Remove data older than 6 month in Processed Backup
@@ -60,7 +60,7 @@ namespace Scheduler.Quartz
     /// </summary>
     public class FolderMaintenanceJob : IJob
     {
-        void IJob.Execute(IJobExecutionContext context)
+        async System.Threading.Tasks.Task IJob.Execute(IJobExecutionContext context)
         {
             Service.JobPerformService.PerformGeneralJob(HouseCleaning);
         }
@@ -68,7 +68,7 @@ namespace Scheduler.Quartz
         private Model.ResponseVM HouseCleaning()
         {
             //temporary solutions to subside overloading of files... after 2 days it will be deleted
-            Helper.Utility.CleanUpOldFileByDays(Helper.Utility.TemporaryDownloadDirectory, retentionDays: 2);
+            Helper.Utility.CleanUpOldFileByDays(Helper.Utility.TemporaryDownloadDirectory, daysKept: 2);
 
             //call the house keeping API
             return CleanUpModule();
@@ -102,7 +102,7 @@ namespace Scheduler.Quartz
 
     class GenerateBillingSummaryJob : IJob
     {
-        void IJob.Execute(IJobExecutionContext context)
+        async System.Threading.Tasks.Task IJob.Execute(IJobExecutionContext context)
         {
             Service.JobPerformService.PerformGeneralJobCentral(GenerateBillingSummary);
         }
@@ -128,22 +128,22 @@ namespace Scheduler.Quartz
     /// </summary>
     class PatchCounterWarranty : IJob
     {
-        void IJob.Execute(IJobExecutionContext context)
+        async System.Threading.Tasks.Task IJob.Execute(IJobExecutionContext context)
         {
             var logPatt = GetType().Name;
             try
             {
 
-                Helper.Utility.LogWriter(logPatt, SysConst.Operation, null, null, null);
+                Helper.Utility.LogWriter(logPatt, Helper.LogAction.PerformJob, null, null, null);
 
                 // The call's result is ignored; only an exception is logged as a failure.
                 Helper.Utility.GetFromAPICall(Helper.Utility.RCCPUrl + "/api/action/PatchCounterFirstAllocationAndWarrantyDate");
 
-                Helper.Utility.LogWriter(logPatt, SysConst.EndLabel, null, null, null);
+                Helper.Utility.LogWriter(logPatt, Helper.LogAction.PerformJobCompleted, null, null, null);
             }
             catch (Exception ex)
             {
-                Helper.Utility.LogWriter(logPatt, SysConst.ExceptionLabel, ex, null, null);
+                Helper.Utility.LogWriter(logPatt, Helper.LogAction.Exception, ex, null, null);
             }
         }
     }

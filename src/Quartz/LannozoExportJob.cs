@@ -12,7 +12,7 @@ namespace Scheduler.Quartz
         /// Runs only on a central server outside debug builds; the log is written under the export
         /// log folder.
         /// </summary>
-        public void Execute(IJobExecutionContext context)
+        public async System.Threading.Tasks.Task Execute(IJobExecutionContext context)
         {
             if (!Utility.IsDebug() && Utility.IsCentralServer)
             {

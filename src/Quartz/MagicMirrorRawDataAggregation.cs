@@ -12,7 +12,7 @@ namespace Scheduler.Quartz
     [DisallowConcurrentExecution]
     public class MagicMirrorRawDataAggregation : IJob
     {
-        void IJob.Execute(IJobExecutionContext context)
+        async System.Threading.Tasks.Task IJob.Execute(IJobExecutionContext context)
         {
             // Skipped entirely in debug builds.
             if (!Utility.IsDebug()) JobPerformService.PerformGeneralJob(TriggerMagicMirrorRawDataAggregationAPI);

@@ -18,7 +18,7 @@ namespace Scheduler.Quartz
     {
         private const int MaxRetryCount = 5;
 
-        public void Execute(IJobExecutionContext context)
+        public async System.Threading.Tasks.Task Execute(IJobExecutionContext context)
         {
             // In debug builds nothing is sent.
             if (!Utility.IsDebug())

@@ -9,7 +9,7 @@ namespace Scheduler.Quartz
     [DisallowConcurrentExecution]
     class PLCountOccupancy : IJob
     {
-        public void Execute(IJobExecutionContext context)
+        public async System.Threading.Tasks.Task Execute(IJobExecutionContext context)
         {
             // Staff counts are processed after branch counts, each as its own job step.
             JobPerformService.PerformGeneralJob(PopulatePLCount);

@@ -14,7 +14,7 @@ namespace Scheduler.Quartz
     [DisallowConcurrentExecution]
     class PLCountOccupancyTest : IJob
     {
-        public void Execute(IJobExecutionContext context)
+        public async System.Threading.Tasks.Task Execute(IJobExecutionContext context)
         {
             JobPerformService.PerformGeneralJob(PopulatePLCountTest);
         }

@@ -7,7 +7,7 @@ namespace Scheduler.Quartz
 {
     class PatchCounterAllocationHistoryData : IJob
     {
-        public void Execute(IJobExecutionContext context)
+        public async System.Threading.Tasks.Task Execute(IJobExecutionContext context)
         {
             string jobName = this.GetType().Name;
             try

@@ -1,4 +1,3 @@
-using AegisImplicitMail;
 using System;
 using Scheduler.Service;
 using System.Collections.Generic;
@@ -21,7 +20,7 @@ namespace Scheduler.Quartz
 {
     class PullVCountData : global::Quartz.IJob
     {
-        void global::Quartz.IJob.Execute(global::Quartz.IJobExecutionContext context)
+        async System.Threading.Tasks.Task global::Quartz.IJob.Execute(global::Quartz.IJobExecutionContext context)
         {
             // Truncated to the hour, in the same "yyyy-MM-dd HH:mm:ss" shape the retry pass parses
             // back out of the missing log.

@@ -8,7 +8,7 @@ namespace Scheduler.Quartz
 {
     class SchedulerHeartBeat : IJob
     {
-        public void Execute(IJobExecutionContext context)
+        public async System.Threading.Tasks.Task Execute(IJobExecutionContext context)
         {
             JobPerformService.PerformGeneralJob(SchedulerHeartBeatFunc);
         }

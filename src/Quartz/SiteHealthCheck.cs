@@ -15,7 +15,7 @@ namespace Scheduler.Quartz
         /// </summary>
         private List<string> MetricCode = new List<string> { "SO01A_PC" };
 
-        public void Execute(IJobExecutionContext context)
+        public async System.Threading.Tasks.Task Execute(IJobExecutionContext context)
         {
             // Branch runs before area; each is wrapped separately, so a branch failure does not
             // stop the area call.

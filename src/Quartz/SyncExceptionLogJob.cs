@@ -9,7 +9,7 @@ namespace Scheduler.Quartz
 {
     class SyncExceptionLogJob : IJob
     {
-        public void Execute(IJobExecutionContext context)
+        public async System.Threading.Tasks.Task Execute(IJobExecutionContext context)
         {
             JobPerformService.PerformGeneralJob(SyncExceptionLogs);
         }

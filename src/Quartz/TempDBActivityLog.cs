@@ -16,7 +16,7 @@ namespace Scheduler.Quartz
         private const string TempDBLogDirName = @"TempDBLog\";
         private static readonly string TempDBLogDir = Utility.LogDirectory + TempDBLogDirName;
 
-        public void Execute(IJobExecutionContext context)
+        public async System.Threading.Tasks.Task Execute(IJobExecutionContext context)
         {
             // The local write catches its own errors, so a failure here never stops the database
             // insert.
@@ -58,7 +58,7 @@ namespace Scheduler.Quartz
         private const string TempDBLogDirName = @"TempDBLogExceed20GB\";
         private static readonly string TempDBLogDir = Utility.LogDirectory + TempDBLogDirName;
 
-        public void Execute(IJobExecutionContext context)
+        public async System.Threading.Tasks.Task Execute(IJobExecutionContext context)
         {
             JobPerformService.PerformGeneralJob(InsertTempDbActivityLogToLocal);
         }

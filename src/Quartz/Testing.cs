@@ -7,7 +7,7 @@ namespace Scheduler.Quartz
 {
     class Testing : IJob
     {
-        public void Execute(IJobExecutionContext context)
+        public async System.Threading.Tasks.Task Execute(IJobExecutionContext context)
         {
             // Only writes the start and completed log entries, which shows the scheduler can run
             // and log a job.

@@ -11,7 +11,7 @@ namespace Scheduler.Quartz
     [DisallowConcurrentExecution]
     class UpdateQuartzScheduler : IJob
     {
-        public void Execute(IJobExecutionContext context)
+        public async System.Threading.Tasks.Task Execute(IJobExecutionContext context)
         {
             string jobName = this.GetType().Name;
             // Exceptions are logged and swallowed so a failed update never escapes to Quartz.

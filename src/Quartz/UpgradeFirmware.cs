@@ -18,7 +18,7 @@ namespace Scheduler.Quartz
         /// Asks the portal to run a firmware upgrade, using the first entry of the JSON config from
         /// the job data.
         /// </summary>
-        void IJob.Execute(IJobExecutionContext context)
+        async System.Threading.Tasks.Task IJob.Execute(IJobExecutionContext context)
         {
             string jobName = this.GetType().Name;
             try

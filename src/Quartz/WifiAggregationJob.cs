@@ -11,7 +11,7 @@ namespace Scheduler.Quartz
         /// The four procedures run one after another in this order, each wrapped separately by
         /// PerformDBJob.
         /// </summary>
-        public void Execute(IJobExecutionContext context)
+        public async System.Threading.Tasks.Task Execute(IJobExecutionContext context)
         {
             JobPerformService.PerformDBJob(WifiAggregation);
             JobPerformService.PerformDBJob(ZoneAggregation);

@@ -16,7 +16,7 @@ namespace Scheduler.Service
 {
     public class SchedulerService
     {
-        private static readonly IScheduler scheduler = StdSchedulerFactory.GetDefaultScheduler();
+        private static readonly IScheduler scheduler = StdSchedulerFactory.GetDefaultScheduler().Result;
 
         private static void InitializeVariables()
         {
@@ -59,9 +59,9 @@ namespace Scheduler.Service
                         }).Build();
                     // An existing job is left alone unless it is flagged as updated. A job without
                     // the flag keeps its current trigger even if its cron text differs.
-                    if (scheduler.GetJobDetail(jobDetail.Key) == null)
+                    if (scheduler.GetJobDetail(jobDetail.Key).Result == null)
                     {
-                        scheduler.ScheduleJob(jobDetail, trigger);
+                        scheduler.ScheduleJob(jobDetail, trigger).Wait();
                         ToBeLog.Add(typeOfJob.JobName + " Has Been Added With Cron Schedule '" + typeOfJob.Schedule + "'");
                         JobNameAndDateTime[typeOfJob.JobName] = DateTime.UtcNow;
                     }
@@ -69,7 +69,7 @@ namespace Scheduler.Service
                     {
                         if (typeOfJob.IsUpdated)
                         {
-                            scheduler.RescheduleJob(trigger.Key, trigger);
+                            scheduler.RescheduleJob(trigger.Key, trigger).Wait();
                             ToBeLog.Add(typeOfJob.JobName + " Has Been ReScheduled With Cron Schedule '" + typeOfJob.Schedule + "'");
                             JobNameAndDateTime[typeOfJob.JobName] = DateTime.UtcNow;
                         }
@@ -119,7 +119,7 @@ namespace Scheduler.Service
                 if (InitJobDetails.ContainsKey(JobActiveModel.JobName))
                 {
                     var jobKey = InitJobDetails[JobActiveModel.JobName].GetJobKey();
-                    var JobDetail = scheduler.GetJobDetail(jobKey);
+                    var JobDetail = scheduler.GetJobDetail(jobKey).Result;
                     if (JobActiveModel.Active)
                     {
                         if (JobDetail == null)
@@ -136,7 +136,7 @@ namespace Scheduler.Service
                             // it is marked inactive, so the reconciliation keeps running.
                             if (JobActiveModel.JobName != NormalJobService.UpdateQuartzSchedulerJobName)
                             {
-                                scheduler.DeleteJob(jobKey);
+                                scheduler.DeleteJob(jobKey).Wait();
                             }
                         }
                     }
@@ -155,9 +155,9 @@ namespace Scheduler.Service
                 var jobName = AllJobsToBeScheduled.Select(x => x.JobName);
                 // Each extra job service owns the Quartz group named after its job type. Keys in
                 // that group that the service no longer returns are deleted.
-                List<JobKey> jobKeys = scheduler.GetJobKeys(GroupMatcher<JobKey>.GroupEquals(jobsService.TypeOfJob.Name)).ToList();
+                List<JobKey> jobKeys = scheduler.GetJobKeys(GroupMatcher<JobKey>.GroupEquals(jobsService.TypeOfJob.Name)).Result.ToList();
                 List<JobKey> jobNamesToBeDeleted = jobKeys.Where(x => !jobName.Contains(x.Name)).ToList();
-                scheduler.DeleteJobs(jobNamesToBeDeleted);
+                scheduler.DeleteJobs(jobNamesToBeDeleted).Wait();
                 // A job is queued when it is flagged as updated or has no key in the group yet.
                 // jobKeys was read before the delete, so the check is not affected by it.
                 var TobeUpdatedJobs = AllJobsToBeScheduled.Where(x => x.IsUpdated || !jobKeys.Contains(x.GetJobKey())).ToList();
@@ -171,7 +171,7 @@ namespace Scheduler.Service
             InitializeVariables();
             if (!scheduler.IsStarted)
             {
-                scheduler.Start();
+                scheduler.Start().Wait();
             }
             // The control file is refreshed before GetScheduledJobsToExecute runs, so that call
             // sees newly added jobs and no removed ones.
@@ -185,7 +185,7 @@ namespace Scheduler.Service
             });
             // Clear removes every job and trigger, so the loop below rebuilds the whole schedule
             // from the control file and the extra job services.
-            scheduler.Clear();
+            scheduler.Clear().Wait();
             ScheduleJobs(AllJobs);
         }
 
@@ -197,7 +197,7 @@ namespace Scheduler.Service
                 // Standby pauses firing but keeps jobs, and a later Start resumes them. Calling it
                 // when the scheduler is not started does nothing.
                 if (scheduler.IsStarted)
-                    scheduler.Standby();
+                    scheduler.Standby().Wait();
                 result.IsSuccessful = true;
             }
             catch (Exception e)

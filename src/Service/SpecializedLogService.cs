@@ -189,11 +189,11 @@ namespace Scheduler.Service
         /// </summary>
         public static void WriteAllQuartzJobLog(IScheduler scheduler)
         {
-            var AllJobKeys = scheduler.GetJobKeys(GroupMatcher<JobKey>.AnyGroup());
+            var AllJobKeys = scheduler.GetJobKeys(GroupMatcher<JobKey>.AnyGroup()).Result;
             var allJobScheduled = AllJobKeys.SelectMany(jobkey =>
             {
-                var jobDetail = scheduler.GetJobDetail(jobkey);
-                IList<ITrigger> triggers = scheduler.GetTriggersOfJob(jobkey);
+                var jobDetail = scheduler.GetJobDetail(jobkey).Result;
+                IList<ITrigger> triggers = scheduler.GetTriggersOfJob(jobkey).Result.ToList();
                 var jobWithTypes = triggers.Select(jobTrigger =>
                 {
                     // Job names follow the form alias_data. The text before the first underscore

@@ -24,7 +24,7 @@ namespace Scheduler.Quartz.DBJob
 		private static readonly string backupZIPFileDir = dbBackupDir + @"ZIP\";
 		private string thisDBBackupDir;
 		private string todayDateTimeString;
-		public void Execute(IJobExecutionContext context)
+		public async System.Threading.Tasks.Task Execute(IJobExecutionContext context)
 		{
 			// "hh" is the 12-hour clock, so runs twelve hours apart on the same UTC day get the
 			// same folder name.

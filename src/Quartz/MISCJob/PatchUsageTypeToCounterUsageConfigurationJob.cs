@@ -8,7 +8,7 @@ namespace Scheduler.Quartz.MISCJob
 {
 	class PatchUsageTypeToCounterUsageConfigurationJob : IJob
 	{
-		public void Execute(IJobExecutionContext context)
+		public async System.Threading.Tasks.Task Execute(IJobExecutionContext context)
 		{
 			if (!Utility.IsDebug())
 				JobPerformService.PerformGeneralJob(PerformPatchUsageTypeToCounterUsageConfigurationJob);

@@ -8,7 +8,7 @@ namespace Scheduler.Quartz.MISCJob
 {
     class PatchUserSiteGroupLinkJob : IJob
     {
-        void IJob.Execute(IJobExecutionContext context)
+        async System.Threading.Tasks.Task IJob.Execute(IJobExecutionContext context)
         {
             if (!IsDebug())
             {

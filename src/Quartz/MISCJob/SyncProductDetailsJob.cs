@@ -8,7 +8,7 @@ namespace Scheduler.Quartz.MISCJob
 {
 	class SyncProductDetailsJob : IJob
 	{
-		public void Execute(IJobExecutionContext context)
+		public async System.Threading.Tasks.Task Execute(IJobExecutionContext context)
 		{
 			// The job runs only on the central server and never in debug builds.
 			if (!Utility.IsDebug() && Utility.IsCentralServer)

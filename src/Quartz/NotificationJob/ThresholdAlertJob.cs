@@ -15,7 +15,7 @@ namespace Scheduler.Quartz.NotificationJob
     {
         long jobId;
         int previousVal;
-        void IJob.Execute(IJobExecutionContext context)
+        async System.Threading.Tasks.Task IJob.Execute(IJobExecutionContext context)
         {
             if (!IsDebug())
             {

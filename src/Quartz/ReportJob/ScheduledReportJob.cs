@@ -13,7 +13,7 @@ namespace Scheduler.Quartz.ReportJob
         /// <summary>
         /// Does nothing in debug builds, so debug runs never send reports.
         /// </summary>
-        void IJob.Execute(IJobExecutionContext context)
+        async System.Threading.Tasks.Task IJob.Execute(IJobExecutionContext context)
         {
             if (!IsDebug())
             {

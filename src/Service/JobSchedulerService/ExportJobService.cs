@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Scheduler.DatabaseModel;
+using Scheduler.EnumModel;
 using Scheduler.Helper;
 using Scheduler.Model;
 using Scheduler.Quartz;

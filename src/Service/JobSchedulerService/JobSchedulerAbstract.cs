@@ -32,7 +32,7 @@ namespace Scheduler.Service.JobSchedulerService
         {
             // The control key is the job type's class name, so renaming the class orphans its
             // control row.
-            return new SchedulerJob(TypeOfJob.Name);
+            return new SchedulerJob(TypeOfJob.Name, null);
         }
     }
 }

@@ -24,7 +24,7 @@ namespace Scheduler.Service.JobSchedulerService
 
         public override List<JobWithType> GetJobs()
         {
-            var result = SQLService.GetModelsFromRCCP<ScheduledReport>("Active = 1");
+            var result = SQLService.GetModelsFromRCCP<ScheduledReport>(whereClause: "Active = 1");
 
             var jobs = result.Select(ReportJob =>
             {

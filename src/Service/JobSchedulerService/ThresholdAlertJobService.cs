@@ -26,7 +26,7 @@ namespace Scheduler.Service.JobSchedulerService
         public override List<JobWithType> GetJobs()
         {
             // The filter is passed as raw SQL text.
-            var result = SQLService.GetModelsFromRCCP<NotificationTriggerModel>("Type = 'OccupancyThreshold' and IsActive = 1");
+            var result = SQLService.GetModelsFromRCCP<NotificationTriggerModel>(whereClause: "Type = 'OccupancyThreshold' and IsActive = 1");
 
             var jobs = result.Select(ReportJob =>
             {

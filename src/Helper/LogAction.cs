@@ -1,0 +1,13 @@
+namespace Scheduler.Helper
+{
+    /// <summary>
+    /// The isTry values of Utility.LogWriter: which of the processing, success or failed files it
+    /// writes.
+    /// </summary>
+    public class LogAction
+    {
+        public const int PerformJob = 3;
+        public const int PerformJobCompleted = 1;
+        public const int Exception = 0;
+    }
+}

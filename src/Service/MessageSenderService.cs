@@ -1,0 +1,78 @@
+using System;
+using System.Net;
+using System.Net.Http;
+using System.Net.Mail;
+using Scheduler.EnumModel;
+using Scheduler.Helper;
+using Scheduler.Model;
+using Telegram.Bot;
+
+namespace Scheduler.Service
+{
+    /// <summary>
+    /// Sends the queued messages: e-mail over SMTP and Telegram messages through the bot API.
+    /// </summary>
+    public class MessageSenderService
+    {
+        public static ResponseVM SendEmail(MailServerViewModel server, MailViewModel mail)
+        {
+            try
+            {
+                using (var message = new MailMessage())
+                using (var client = new SmtpClient(server.SMTPServer, server.SMTPPort))
+                {
+                    message.From = new MailAddress(server.SMTPFrom, server.SMTPFromDisplayName);
+                    mail.To.ForEach(address => message.To.Add(address));
+                    mail.Cc.ForEach(address => message.CC.Add(address));
+                    mail.Bcc.ForEach(address => message.Bcc.Add(address));
+                    message.Subject = mail.Subject;
+                    message.Body = mail.Body;
+                    message.IsBodyHtml = true;
+                    if (mail.AlternateView != null)
+                        message.AlternateViews.Add(mail.AlternateView);
+                    foreach (var attachment in mail.Attachments)
+                    {
+                        // A URL is downloaded first; any other path is attached as it is.
+                        var path = attachment;
+                        if (attachment.ToLower().StartsWith("http"))
+                        {
+                            var download = Utility.DownloadFileIfExists(attachment);
+                            if (!download.IsSuccessful)
+                                return download;
+                            path = download.ErrorMessage;
+                        }
+                        message.Attachments.Add(new Attachment(path));
+                    }
+
+                    client.EnableSsl = server.SMTPUseSSL != SSLType.None;
+                    if (server.SMTPRequiredAuthentication)
+                        client.Credentials = new NetworkCredential(server.SMTPUsername, server.SMTPPassword);
+                    client.Send(message);
+                }
+                return ResponseVM.CreateSuccess();
+            }
+            catch (Exception ex)
+            {
+                return ResponseVM.CreateFail(ex);
+            }
+        }
+
+        public static ResponseVM SendTelegram(TelegramViewModel telegram)
+        {
+            try
+            {
+                using (var httpClient = new HttpClient(new HttpClientHandler { Proxy = RCMService.GetProxyServer() }))
+                {
+                    var bot = new TelegramBotClient(telegram.BotToken, httpClient);
+                    foreach (var chatId in telegram.ChatIds)
+                        bot.SendMessage(chatId, telegram.Message).GetAwaiter().GetResult();
+                }
+                return ResponseVM.CreateSuccess();
+            }
+            catch (Exception ex)
+            {
+                return ResponseVM.CreateFail(ex);
+            }
+        }
+    }
+}

@@ -1,0 +1,20 @@
+using System;
+
+namespace Scheduler.Tests
+{
+    /// <summary>
+    /// Runs the tests inside the scheduler program: the program's path code reads the entry
+    /// assembly, which is the scheduler once its Main has run in this domain (started with no
+    /// arguments it only asks for a service host and returns).
+    /// </summary>
+    public static class SchedulerProgram
+    {
+        private static readonly Lazy<int> joined = new Lazy<int>(() =>
+            AppDomain.CurrentDomain.ExecuteAssembly(typeof(Program).Assembly.Location));
+
+        public static void Join()
+        {
+            _ = joined.Value;
+        }
+    }
+}
