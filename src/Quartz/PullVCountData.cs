@@ -30,9 +30,8 @@ namespace Scheduler.Quartz
             Utility.CreateFileIfNotExists(missingLogFilePath);
             List<VCountCountingDataModel.Hour> validHours = new List<VCountCountingDataModel.Hour>();
             List<VCountCountingDataModel.Credential> credentials = new List<VCountCountingDataModel.Credential>();
-            // Read before this run writes any log, so it reflects the previous run; it needs at
-            // least one file in MiscLogs whose name contains PullVCountData, or FirstOrDefault
-            // yields null here.
+            // Read before this run writes any log, so it reflects the previous run; with no such
+            // log yet, as on a fresh install, it is now and no gap is queued.
             var lastRun = getLastRun();
             var methodName = GetType().Name;
             Utility.LogWriter(methodName);
@@ -562,7 +561,7 @@ namespace Scheduler.Quartz
             // Uses the newest write time among matching log files as the time of the last run.
             IEnumerable<FileSystemInfo> files = new DirectoryInfo(Utility.LogDirectory + "MiscLogs").GetFileSystemInfos().Where(w => w.Name.Contains("PullVCountData"));
             files = files.OrderByDescending(w => w.LastWriteTime);
-            var lastRun = files.FirstOrDefault().LastWriteTime;
+            var lastRun = files.FirstOrDefault()?.LastWriteTime ?? DateTime.Now;
 
             return lastRun;
         }

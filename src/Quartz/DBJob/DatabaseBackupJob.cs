@@ -26,9 +26,8 @@ namespace Scheduler.Quartz.DBJob
 		private string todayDateTimeString;
 		public async System.Threading.Tasks.Task Execute(IJobExecutionContext context)
 		{
-			// "hh" is the 12-hour clock, so runs twelve hours apart on the same UTC day get the
-			// same folder name.
-			todayDateTimeString = DateTime.UtcNow.ToString("yyyyMMdd_hhmmss");
+			// A 24-hour UTC time to the second, so each run of a day gets its own folder.
+			todayDateTimeString = DateTime.UtcNow.ToString("yyyyMMdd_HHmmss");
 			thisDBBackupDir = dbBackupDir + todayDateTimeString + @"\";
 			Utility.CreateMultipleDirectoryIfNotExists(backupZIPFileDir);
 			Utility.CreateMultipleDirectoryIfNotExists(thisDBBackupDir);
