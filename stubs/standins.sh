@@ -28,8 +28,10 @@ start)
       fi
       exit 0
     fi
+    kill -0 "$(cat "$run/sqlserver.pid")" && kill -0 "$(cat "$run/http.pid")" || break
     sleep 0.5
   done
+  "$0" stop "$run"
   echo "stand-ins did not start: see $run" >&2
   exit 1
   ;;

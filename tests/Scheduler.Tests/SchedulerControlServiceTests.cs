@@ -28,6 +28,7 @@ namespace Scheduler.Tests
             SchedulerControlService.InitializeSchedulerControlJson();
 
             var jobs = SchedulerControlService.GetExistingJobActiveModels().ToDictionary(x => x.JobName);
+            System.IO.File.Delete(SchedulerControlService.SchedulerControlFullPath);
             Assert.False(jobs["CleanUpLogsJob"].Active);
             Assert.Equal("0 0 1 1/1 * ? *", jobs["CleanUpLogsJob"].JobSchedule);
             Assert.DoesNotContain("JobNoLongerInTheCode", jobs.Keys);

@@ -1,0 +1,146 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using System.Threading.Tasks;
+using Newtonsoft.Json.Linq;
+using Quartz;
+using Quartz.Impl;
+using Quartz.Impl.Matchers;
+using Scheduler.Service;
+using Xunit;
+
+namespace Scheduler.Tests
+{
+    /// <summary>
+    /// The stand-ins of a test class, started the way the README starts them, each class with its
+    /// own run folder (database and what the stand-ins received).
+    /// </summary>
+    public class StandIns : IDisposable
+    {
+        public static readonly string Stubs = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "..", "..", "..", ".."));
+        public readonly string Run = Path.Combine(Path.GetTempPath(), "rccp-test-" + Guid.NewGuid().ToString("N"));
+        public string HttpData => Path.Combine(Run, "http-data");
+
+        public StandIns()
+        {
+            SchedulerProgram.Join();
+            CopyDirectory(Path.Combine(Stubs, "Http", "data"), HttpData);
+            Script("start", Run, HttpData);
+            ResetControlFile();
+        }
+
+        /// <summary>
+        /// Each class starts from the control file that the program's start writes.
+        /// </summary>
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+        private static void ResetControlFile()
+        {
+            File.Delete(SchedulerControlService.SchedulerControlFullPath);
+        }
+
+        public void Dispose()
+        {
+            Script("stop", Run);
+        }
+
+        private static void Script(params string[] args)
+        {
+            var start = new ProcessStartInfo("bash", Path.Combine(Stubs, "standins.sh") + " " + string.Join(" ", args.Select(x => "'" + x + "'")))
+            {
+                UseShellExecute = false,
+            };
+            using (var process = Process.Start(start))
+            {
+                process.WaitForExit();
+                Assert.True(process.ExitCode == 0, "standins.sh " + args[0] + " failed: see " + args[1]);
+            }
+        }
+
+        private static void CopyDirectory(string from, string to)
+        {
+            Directory.CreateDirectory(to);
+            foreach (var file in Directory.GetFiles(from))
+                File.Copy(file, Path.Combine(to, Path.GetFileName(file)));
+            foreach (var dir in Directory.GetDirectories(from))
+                CopyDirectory(dir, Path.Combine(to, Path.GetFileName(dir)));
+        }
+
+        /// <summary>
+        /// Runs SQL on the stand-in database through the program's own SQL service.
+        /// </summary>
+        public int Sql(string command, params object[] values)
+        {
+            var parameters = values.Select((value, i) => new { name = "@p" + i, value }).ToDictionary(x => x.name, x => x.value ?? DBNull.Value);
+            return SQLService.ExecuteRCCPNonQuery(command, sqlParameters: parameters);
+        }
+
+        public List<Dictionary<string, object>> Rows(string query)
+        {
+            return SQLService.GetListFromRCCPQuery(query);
+        }
+
+        public void SetServer(string guid)
+        {
+            Sql("delete from serverIdentifications");
+            Sql("insert into serverIdentifications (GUID, ServerName, counterFirmwareReleaseConfig) values (@p0, @p1, @p2)",
+                guid, "TestServer", "[{\"upgradeCount\":3,\"isBetaRelease\":false,\"counterCameraType\":\"Gen4\"}]");
+        }
+
+        /// <summary>
+        /// The requests the HTTP stand-in received for one action, oldest first.
+        /// </summary>
+        public List<JObject> Received(string site, string action)
+        {
+            var dir = Path.Combine(Run, "received", site, action);
+            return !Directory.Exists(dir) ? new List<JObject>()
+                : Directory.GetFiles(dir).OrderBy(x => x).Select(x => JObject.Parse(File.ReadAllText(x))).ToList();
+        }
+
+        public static IScheduler Scheduler => StdSchedulerFactory.GetDefaultScheduler().Result;
+
+        /// <summary>
+        /// Starts the program's scheduler, pauses the cron triggers so that only the jobs a test
+        /// fires run, and fires the job now as Quartz does at its cron time, waiting for its end.
+        /// </summary>
+        public static void Start()
+        {
+            SchedulerService.StartQuartzScheduler();
+            Scheduler.PauseAll().Wait();
+        }
+
+        public static void Fire(string jobName, string group = null)
+        {
+            var key = new JobKey(jobName, group ?? jobName.Split('_')[0]);
+            Assert.True(Scheduler.CheckExists(key).Result, jobName + " is not scheduled");
+            var listener = new JobEnd(key);
+            Scheduler.ListenerManager.AddJobListener(listener, KeyMatcher<JobKey>.KeyEquals(key));
+            try
+            {
+                Scheduler.TriggerJob(key).Wait();
+                Assert.True(listener.Done.Wait(TimeSpan.FromMinutes(2)), jobName + " did not end");
+            }
+            finally
+            {
+                Scheduler.ListenerManager.RemoveJobListener(listener.Name);
+            }
+        }
+
+        private class JobEnd : IJobListener
+        {
+            private readonly JobKey key;
+            public readonly ManualResetEventSlim Done = new ManualResetEventSlim();
+            public JobEnd(JobKey key) { this.key = key; }
+            public string Name => "test-" + key;
+            public Task JobToBeExecuted(IJobExecutionContext context, CancellationToken cancellationToken = default) => Task.CompletedTask;
+            public Task JobExecutionVetoed(IJobExecutionContext context, CancellationToken cancellationToken = default) => Task.CompletedTask;
+            public Task JobWasExecuted(IJobExecutionContext context, JobExecutionException jobException, CancellationToken cancellationToken = default)
+            {
+                Done.Set();
+                return Task.CompletedTask;
+            }
+        }
+    }
+}
