@@ -89,7 +89,11 @@ static class ControlPanel
         string name = seg.Length == i + 2 && Controllers.Contains(seg[i].ToLowerInvariant())
             ? Actions.Keys.FirstOrDefault(k => k.Equals(seg[i + 1], StringComparison.OrdinalIgnoreCase)) : null;
         if (name == null) return Named(Vm(false, "The stand-in has no action " + q.Path, null, 404), "_unknown");
-        if (Data.Strings(Data.Load("settings.json")?["FailingActions"]).Contains(name, StringComparer.OrdinalIgnoreCase))
+        // An entry "Action" fails every call of the action, "Action?key=value" only the calls with
+        // that argument, and a "site/" before either only the calls to that site.
+        if (Data.Strings(Data.Load("settings.json")?["FailingActions"]).Select(f => f.Contains('/') ? f : q.Site + "/" + f)
+            .Select(f => f.Split('/', '?', '='))
+            .Any(f => f[0] == q.Site && f[1].Equals(name, StringComparison.OrdinalIgnoreCase) && (f.Length < 4 || q.Arg(f[2]) == f[3])))
             return Named(Vm(false, name + " is set to fail in settings.json", null, 500), name);
         return Named(Actions[name](q), name);
     }

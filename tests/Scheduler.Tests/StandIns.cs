@@ -99,16 +99,41 @@ namespace Scheduler.Tests
                 : Directory.GetFiles(dir).OrderBy(x => x).Select(x => JObject.Parse(File.ReadAllText(x))).ToList();
         }
 
+        /// <summary>
+        /// The job log entries that reached the central server for one function.
+        /// </summary>
+        public List<JToken> JobLogs(string functionName)
+        {
+            return Received("18081", "CreateDatabaseJobLog").SelectMany(x => JArray.Parse((string)x["Body"]))
+                .Where(x => (string)x["JobName"] == functionName).ToList();
+        }
+
+        /// <summary>
+        /// Makes the HTTP stand-in fail these actions ("Action" or "Action?key=value").
+        /// </summary>
+        public void FailActions(params string[] actions)
+        {
+            var file = Path.Combine(HttpData, "settings.json");
+            var settings = JObject.Parse(File.ReadAllText(file));
+            settings["FailingActions"] = new JArray(actions);
+            File.WriteAllText(file, settings.ToString());
+        }
+
         public static IScheduler Scheduler => StdSchedulerFactory.GetDefaultScheduler().Result;
 
         /// <summary>
-        /// Starts the program's scheduler, pauses the cron triggers so that only the jobs a test
-        /// fires run, and fires the job now as Quartz does at its cron time, waiting for its end.
+        /// Starts the program's scheduler with its cron triggers paused, so that only the jobs a
+        /// test fires run (a job fired now, as Quartz does at its cron time, gets a trigger of its
+        /// own). The program's start leaves a scheduler on standby as it is.
         /// </summary>
         public static void Start()
         {
+            Scheduler.Start().Wait();
+            Scheduler.Standby().Wait();
             SchedulerService.StartQuartzScheduler();
-            Scheduler.PauseAll().Wait();
+            foreach (var trigger in Scheduler.GetTriggerKeys(GroupMatcher<TriggerKey>.AnyGroup()).Result)
+                Scheduler.PauseTrigger(trigger).Wait();
+            Scheduler.Start().Wait();
         }
 
         public static void Fire(string jobName, string group = null)
@@ -120,7 +145,7 @@ namespace Scheduler.Tests
             try
             {
                 Scheduler.TriggerJob(key).Wait();
-                Assert.True(listener.Done.Wait(TimeSpan.FromMinutes(2)), jobName + " did not end");
+                Assert.True(listener.Done.Wait(TimeSpan.FromSeconds(60)), jobName + " did not end");
             }
             finally
             {
