@@ -20,6 +20,8 @@ namespace Scheduler.Service
             {
                 using (var message = new MailMessage())
                 using (var client = new SmtpClient(server.SMTPServer, server.SMTPPort))
+                // Mono's MailMessage leaves its attachments, and so their files, open.
+                using (message.Attachments)
                 {
                     message.From = new MailAddress(server.SMTPFrom, server.SMTPFromDisplayName);
                     mail.To.ForEach(address => message.To.Add(address));

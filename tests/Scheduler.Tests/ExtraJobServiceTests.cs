@@ -18,6 +18,7 @@ namespace Scheduler.Tests
         {
             this.standIns = standIns;
             standIns.Sql("delete from AutoExportSettings");
+            Utility.ServerGUID = ControlPanelJobTests.OrdinaryServer;
             File.Delete(SchedulerControlService.SchedulerControlFullPath);
         }
 

@@ -119,6 +119,15 @@ namespace Scheduler.Tests
             File.WriteAllText(file, settings.ToString());
         }
 
+        /// <summary>
+        /// The texts of the files one stand-in kept under a folder of the run (mail, telegram).
+        /// </summary>
+        public List<string> Kept(string folder)
+        {
+            var dir = Path.Combine(Run, folder);
+            return !Directory.Exists(dir) ? new List<string>() : Directory.GetFiles(dir).OrderBy(x => x).Select(File.ReadAllText).ToList();
+        }
+
         public static IScheduler Scheduler => StdSchedulerFactory.GetDefaultScheduler().Result;
 
         /// <summary>
