@@ -43,7 +43,7 @@ namespace Scheduler.Quartz
                 // The trailing separator lets later paths be built by plain string concatenation.
                 DirectoryInfo di = new DirectoryInfo(BrickstreamFolderPath + @"\");
                 DirectoryInfo[] folders = di.GetDirectories();
-                DirectoryInfo backupDirectory = new DirectoryInfo(@"C:\brickstream-processed-backup\");
+                DirectoryInfo backupDirectory = new DirectoryInfo(@"\brickstream-processed-backup\");
                 if (!backupDirectory.Exists)
                 {
                     Utility.WriteLog("Backup directory does not exist.", jobName, "MiscLogs");
@@ -52,7 +52,7 @@ namespace Scheduler.Quartz
                         Directory.CreateDirectory(backupDirectory.ToString());
                         // The DirectoryInfo is rebuilt so that its Exists reflects the new folder.
                         // moveFile checks Exists before archiving.
-                        backupDirectory = new DirectoryInfo(@"C:\brickstream-processed-backup\");
+                        backupDirectory = new DirectoryInfo(@"\brickstream-processed-backup\");
                         Utility.WriteLog("Successful in creating a backup directory.", jobName, "MiscLogs");
                     }
                     catch

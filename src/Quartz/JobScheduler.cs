@@ -16,7 +16,7 @@ namespace Scheduler.Quartz
     {
         async System.Threading.Tasks.Task IJob.Execute(IJobExecutionContext context)
         {
-            DirectoryInfo adminFolder = new DirectoryInfo(@"C:\brickstream-processed-backup\");
+            DirectoryInfo adminFolder = new DirectoryInfo(@"\brickstream-processed-backup\");
             //Remove data older than 6 month in Processed Backup
             if (adminFolder.Exists)
             {

@@ -19,7 +19,7 @@ static class VCount
         var form = Request.ParsePairs(q.Text);
         string Field(string k) => form.TryGetValue(k, out var v) ? v : null;
         var account = (Data.Load("credentials.json") as JsonArray ?? new JsonArray())
-            .FirstOrDefault(c => c?["UserName"]?.ToString() == Field("username") && c?["Password"]?.ToString() == Field("password"));
+            .FirstOrDefault(c => c?["UserName"]?.ToString() == Field("username") && (c?["VCountPassword"] ?? c?["Password"])?.ToString() == Field("password"));
         if (account == null || Field("username") == null) return Response.Of("vcountapi", 200, "text/plain", "401");
 
         if (!DateTime.TryParseExact(Field("start_date"), "yyyy-MM-dd", CultureInfo.InvariantCulture, DateTimeStyles.None, out var first) ||

@@ -21,8 +21,7 @@ namespace Scheduler.Tests
             standIns.Sql("delete from CompanySettings");
             standIns.Sql("delete from SystemSettings");
             File.WriteAllText(Utility.RCCPRoot() + @"Fensatix\bin\report.txt", "the report");
-            foreach (var kept in new[] { "mail", "telegram" })
-                Utility.DeleteDirectoryIfExists(Path.Combine(standIns.Run, kept));
+            standIns.Forget();
         }
 
         private void QueueMessage(string discriminator, string from, string to, string cc = null, string bcc = null, string attachments = null,

@@ -10,7 +10,11 @@ namespace Scheduler.Tests
     public static class SchedulerProgram
     {
         private static readonly Lazy<int> joined = new Lazy<int>(() =>
-            AppDomain.CurrentDomain.ExecuteAssembly(typeof(Program).Assembly.Location));
+        {
+            // The program runs in its own folder, where relative paths of its settings lead.
+            Environment.CurrentDirectory = AppDomain.CurrentDomain.BaseDirectory;
+            return AppDomain.CurrentDomain.ExecuteAssembly(typeof(Program).Assembly.Location);
+        });
 
         public static void Join()
         {

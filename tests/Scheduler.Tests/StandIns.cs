@@ -9,6 +9,7 @@ using Newtonsoft.Json.Linq;
 using Quartz;
 using Quartz.Impl;
 using Quartz.Impl.Matchers;
+using Scheduler.Helper;
 using Scheduler.Service;
 using Xunit;
 
@@ -117,6 +118,15 @@ namespace Scheduler.Tests
             var settings = JObject.Parse(File.ReadAllText(file));
             settings["FailingActions"] = new JArray(actions);
             File.WriteAllText(file, settings.ToString());
+        }
+
+        /// <summary>
+        /// Forgets what the stand-ins received so far, so that a test reads only its own.
+        /// </summary>
+        public void Forget()
+        {
+            foreach (var kept in new[] { "received", "mail", "telegram" })
+                Utility.DeleteDirectoryIfExists(Path.Combine(Run, kept));
         }
 
         /// <summary>
