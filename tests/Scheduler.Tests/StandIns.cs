@@ -37,7 +37,7 @@ namespace Scheduler.Tests
         /// Each class starts from the control file that the program's start writes.
         /// </summary>
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
-        private static void ResetControlFile()
+        public static void ResetControlFile()
         {
             File.Delete(SchedulerControlService.SchedulerControlFullPath);
         }
