@@ -25,7 +25,10 @@ static class Certificates
         }
         Directory.CreateDirectory(dir);
         var rsa = RSA.Create(2048);
-        var request = new CertificateRequest("CN=RCCP Stand-in CA, O=RCCP stand-in", rsa, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
+        // Each authority has a name of its own, so that trust stores never mix it up with an
+        // earlier one made in another checkout.
+        var request = new CertificateRequest("CN=RCCP Stand-in CA " + DateTime.UtcNow.ToString("yyyyMMddHHmmssfff") + ", O=RCCP stand-in",
+            rsa, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
         request.CertificateExtensions.Add(new X509BasicConstraintsExtension(true, true, 0, true));
         request.CertificateExtensions.Add(new X509KeyUsageExtension(X509KeyUsageFlags.KeyCertSign | X509KeyUsageFlags.CrlSign | X509KeyUsageFlags.DigitalSignature, true));
         request.CertificateExtensions.Add(new X509SubjectKeyIdentifierExtension(request.PublicKey, false));
