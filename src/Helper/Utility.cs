@@ -793,7 +793,7 @@ namespace Scheduler.Helper
             {
                 savedFolderPath = savedFolderPath.DefaultStringIfNullOrEmpty(Utility.TemporaryDownloadDirectory);
 
-                var filename = urlString.Substring(urlString.LastIndexOf("\\") + 1);
+                var filename = urlString.Substring(urlString.LastIndexOf("/") + 1);
                 var filePath = savedFolderPath + filename;
                 CreateMultipleDirectoryIfNotExists(savedFolderPath);
                 using (WebClient webClient = new WebClient())

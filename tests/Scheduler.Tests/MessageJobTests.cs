@@ -41,7 +41,7 @@ namespace Scheduler.Tests
         public void MessageSenderJobSendsEmailsAndTelegramsAndRecordsEachOutcome()
         {
             QueueMessage("EmailMessage", null, "manager@acme.test");
-            QueueMessage("EmailMessage", null, "owner@acme.test|deputy@acme.test", "cc@acme.test", "audit@acme.test", @"Fensatix\bin\report.txt");
+            QueueMessage("EmailMessage", null, "owner@acme.test|deputy@acme.test", "cc@acme.test", "audit@acme.test", @"Fensatix\bin\report.txt|http://127.0.0.1:18080/files/sample-attachment.txt");
             QueueMessage("EmailMessage", null, "not an address");
             QueueMessage("TelegramMessage", BotToken, "1001|1002");
             QueueMessage("TelegramMessage", BotToken, "1003");
@@ -55,6 +55,7 @@ namespace Scheduler.Tests
             Assert.Equal(2, mails.Count);
             Assert.Contains("X-Envelope-To: owner@acme.test, deputy@acme.test, cc@acme.test, audit@acme.test", mails[1]);
             Assert.Contains("report.txt", mails[1]);
+            Assert.Contains("sample-attachment.txt", mails[1]);
             Assert.Equal(new[] { "1001", "1002", "1003" }, standIns.Kept("telegram").Select(x => (string)Newtonsoft.Json.Linq.JObject.Parse(x)["ChatId"]));
             Assert.Contains("Unauthorized", (string)standIns.Rows("select LastEncounteredError from MessageQueues where ToRecipient = '1004'")[0]["LastEncounteredError"]);
         }
