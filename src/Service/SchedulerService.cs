@@ -169,7 +169,7 @@ namespace Scheduler.Service
         public static void StartQuartzScheduler()
         {
             InitializeVariables();
-            if (!scheduler.IsStarted)
+            if (!scheduler.IsStarted || scheduler.InStandbyMode)
             {
                 scheduler.Start().Wait();
             }
@@ -217,6 +217,7 @@ namespace Scheduler.Service
                 // prevent the start.
                 StopQuartzScheduler();
                 StartQuartzScheduler();
+                result.IsSuccessful = true;
             }
             catch (Exception e)
             {

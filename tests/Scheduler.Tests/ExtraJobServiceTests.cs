@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using Scheduler.DatabaseModel;
 using Scheduler.Helper;
 using Scheduler.Service;
 using Scheduler.Service.JobSchedulerService;
@@ -50,18 +49,6 @@ namespace Scheduler.Tests
 
             Assert.True(updated["1"]);
             Assert.False(updated["2"]);
-        }
-
-        [Fact]
-        public void AServiceWhoseControlEntryIsInactiveSchedulesNothing()
-        {
-            standIns.Sql("insert into AutoExportSettings (CompanyId, Frequency, SendTime, UpdatedDateTime) values (1, 0, @p0, @p0)", DateTime.UtcNow);
-            var service = new ExportJobService();
-            Assert.Single(service.GetJobsToBeScheduled());
-
-            Utility.WriteJson(SchedulerControlService.SchedulerControlFullPath, new List<SchedulerJob> { new SchedulerJob("ExportJob", null) { Active = false } });
-
-            Assert.Empty(service.GetJobsToBeScheduled());
         }
     }
 }

@@ -44,9 +44,11 @@ namespace Scheduler.Tests
 
             Assert.True(SchedulerService.StopQuartzScheduler().IsSuccessful);
             Assert.True(StandIns.Scheduler.InStandbyMode);
-            SchedulerService.RestartQuartzScheduler();
+            Assert.True(SchedulerService.RestartQuartzScheduler().IsSuccessful);
 
             Assert.Contains("WifiAggregationJob", Jobs());
+            Assert.False(StandIns.Scheduler.InStandbyMode);
+            StandIns.Fire("WifiAggregationJob");
         }
 
         [Fact]

@@ -141,18 +141,14 @@ namespace Scheduler.Tests
         public static IScheduler Scheduler => StdSchedulerFactory.GetDefaultScheduler().Result;
 
         /// <summary>
-        /// Starts the program's scheduler with its cron triggers paused, so that only the jobs a
-        /// test fires run (a job fired now, as Quartz does at its cron time, gets a trigger of its
-        /// own). The program's start leaves a scheduler on standby as it is.
+        /// Starts the program's scheduler as the program does, with a listener that vetoes its cron
+        /// triggers, so that only the jobs a test fires run (a job fired now, as Quartz does at its
+        /// cron time, gets a simple trigger of its own).
         /// </summary>
         public static void Start()
         {
-            Scheduler.Start().Wait();
-            Scheduler.Standby().Wait();
+            Scheduler.ListenerManager.AddTriggerListener(new OnlyFiredNow(), EverythingMatcher<TriggerKey>.AllTriggers());
             SchedulerService.StartQuartzScheduler();
-            foreach (var trigger in Scheduler.GetTriggerKeys(GroupMatcher<TriggerKey>.AnyGroup()).Result)
-                Scheduler.PauseTrigger(trigger).Wait();
-            Scheduler.Start().Wait();
         }
 
         public static void Fire(string jobName, string group = null)
@@ -170,6 +166,15 @@ namespace Scheduler.Tests
             {
                 Scheduler.ListenerManager.RemoveJobListener(listener.Name);
             }
+        }
+
+        private class OnlyFiredNow : ITriggerListener
+        {
+            public string Name => "test-only-fired-now";
+            public Task TriggerFired(ITrigger trigger, IJobExecutionContext context, CancellationToken cancellationToken = default) => Task.CompletedTask;
+            public Task<bool> VetoJobExecution(ITrigger trigger, IJobExecutionContext context, CancellationToken cancellationToken = default) => Task.FromResult(!(trigger is ISimpleTrigger));
+            public Task TriggerMisfired(ITrigger trigger, CancellationToken cancellationToken = default) => Task.CompletedTask;
+            public Task TriggerComplete(ITrigger trigger, IJobExecutionContext context, SchedulerInstruction triggerInstructionCode, CancellationToken cancellationToken = default) => Task.CompletedTask;
         }
 
         private class JobEnd : IJobListener
