@@ -2,6 +2,8 @@ using System;
 using System.Net;
 using System.Net.Http;
 using System.Net.Mail;
+using MailKit.Security;
+using MimeKit;
 using Scheduler.EnumModel;
 using Scheduler.Helper;
 using Scheduler.Model;
@@ -19,7 +21,7 @@ namespace Scheduler.Service
             try
             {
                 using (var message = new MailMessage())
-                using (var client = new SmtpClient(server.SMTPServer, server.SMTPPort))
+                using (var client = new MailKit.Net.Smtp.SmtpClient())
                 // Mono's MailMessage leaves its attachments, and so their files, open.
                 using (message.Attachments)
                 {
@@ -46,10 +48,16 @@ namespace Scheduler.Service
                         message.Attachments.Add(new Attachment(path));
                     }
 
-                    client.EnableSsl = server.SMTPUseSSL != SSLType.None;
+                    // SSL is TLS from connect (port 465 servers), TLS is STARTTLS, Auto lets MailKit choose.
+                    var security = server.SMTPUseSSL == SSLType.SSL ? SecureSocketOptions.SslOnConnect
+                        : server.SMTPUseSSL == SSLType.TLS ? SecureSocketOptions.StartTls
+                        : server.SMTPUseSSL == SSLType.Auto ? SecureSocketOptions.Auto : SecureSocketOptions.None;
+                    client.Connect(server.SMTPServer, server.SMTPPort, security);
                     if (server.SMTPRequiredAuthentication)
-                        client.Credentials = new NetworkCredential(server.SMTPUsername, server.SMTPPassword);
-                    client.Send(message);
+                        client.Authenticate(new NetworkCredential(server.SMTPUsername, server.SMTPPassword));
+                    using (var mime = MimeMessage.CreateFromMailMessage(message))
+                        client.Send(mime);
+                    client.Disconnect(true);
                 }
                 return ResponseVM.CreateSuccess();
             }

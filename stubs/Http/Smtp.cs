@@ -1,7 +1,11 @@
 // Stand-in for the SMTP server (MailServer/MailPort, or the SMTP settings rows pointing here): EHLO/HELO,
 // AUTH LOGIN/PLAIN (any credentials accepted), MAIL FROM, RCPT TO (501 for a recipient that is not an
-// e-mail address), DATA with dot-unstuffing, RSET, NOOP, QUIT; STARTTLS is not offered. Each message is
-// kept as mail/<yyyyMMddHHmmssfff>-<n>.eml, preceded by X-Envelope-From, X-Envelope-To and X-Auth-User.
+// e-mail address), DATA with dot-unstuffing, RSET, NOOP, STARTTLS, QUIT. SMTP over TLS from connect (the
+// SSL setting, port 465 servers) is served on the next port, MailPort + 1 (2526 with the stand-in
+// Web.config). Both kinds of TLS use a certificate for 127.0.0.1 from the stand-in's authority
+// (Certificates.cs). Each message is kept as mail/<yyyyMMddHHmmssfff>-<n>.eml, preceded by
+// X-Envelope-From, X-Envelope-To and X-Auth-User.
+using System.Net.Security;
 using System.Text;
 using System.Text.RegularExpressions;
 
@@ -25,13 +29,26 @@ static class Smtp
         try { return Encoding.UTF8.GetString(Convert.FromBase64String(text.Trim())); } catch { return null; }
     }
 
-    public static async Task Serve(Stream stream)
+    /// <summary>SMTP over TLS from connect.</summary>
+    public static async Task ServeTls(Stream stream) => await Serve(await Tls(stream), true);
+
+    static async Task<Stream> Tls(Stream stream)
+    {
+        var ssl = new SslStream(stream, false);
+        await ssl.AuthenticateAsServerAsync(new SslServerAuthenticationOptions { ServerCertificate = Certificates.For("127.0.0.1") });
+        return ssl;
+    }
+
+    public static async Task Serve(Stream stream) => await Serve(stream, false);
+
+    /// <summary>A session; after STARTTLS it goes on over TLS without a new greeting.</summary>
+    static async Task Serve(Stream stream, bool tls, bool greet = true)
     {
         var reader = new Reader(stream);
         async Task Say(string line) => await stream.WriteAsync(Encoding.ASCII.GetBytes(line + "\r\n"));
         string from = null, user = null;
         var recipients = new List<string>();
-        await Say("220 rccp-standin ESMTP ready");
+        if (greet) await Say("220 rccp-standin ESMTP ready");
         for (string line; (line = await reader.ReadLine()) != null;)
         {
             int space = line.IndexOf(' ');
@@ -42,6 +59,7 @@ static class Smtp
                     await Say("250-rccp-standin greets " + arg);
                     await Say("250-8BITMIME");
                     await Say("250-SIZE 104857600");
+                    if (!tls) await Say("250-STARTTLS");
                     await Say("250 AUTH LOGIN PLAIN");
                     break;
                 case "HELO":
@@ -102,6 +120,11 @@ static class Smtp
                 case "NOOP":
                     await Say("250 2.0.0 Ok");
                     break;
+                case "STARTTLS":
+                    if (tls) { await Say("503 5.5.1 TLS already active"); break; }
+                    await Say("220 2.0.0 Ready to start TLS");
+                    await Serve(await Tls(stream), true, false);
+                    return;
                 case "QUIT":
                     await Say("221 2.0.0 Bye");
                     return;

@@ -77,6 +77,19 @@ namespace Scheduler.Tests
         }
 
         [Fact]
+        public void MessageSenderJobSendsThroughACompanySmtpServerSetToSsl()
+        {
+            standIns.Sql("insert into CompanySettings (CompanyId, SMTPUse, SMTPServer, SMTPPort, SMTPUseSSL, SMTPRequiredAuthentication, SMTPUsername, SMTPPassword, SMTPFrom) values (1, 1, '127.0.0.1', 2526, @p0, 1, 'acme-mailer', 'secret', 'alerts@acme.test')", (int)SSLType.SSL);
+            QueueMessage("EmailMessage", null, "a@acme.test", companyId: 1);
+            StandIns.Start();
+
+            StandIns.Fire("MessageSenderJob");
+
+            Assert.Equal(new[] { "Sent/0" }, Statuses("MessageQueues"));
+            Assert.Contains("X-Envelope-To: a@acme.test", standIns.Kept("mail").Single());
+        }
+
+        [Fact]
         public void AFailingMessageGoesBackToNotSentUntilItsFifthFailure()
         {
             QueueMessage("EmailMessage", null, "not an address", retryCount: 3);
