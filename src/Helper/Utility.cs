@@ -129,6 +129,7 @@ namespace Scheduler.Helper
 
         public static void WriteToFileCreateNew(string filePath, params string[] textsToWrite)
         {
+            DeleteFileIfExists(filePath);
             WriteToFile(textsToWrite.GetJoinString("\r\n"), filePath);
         }
 
@@ -516,7 +517,6 @@ namespace Scheduler.Helper
         public static T GetOdataResultData<T>(string OdataQuery)
         {
             var url = DataManagerApiUrl();
-            url = "http://localhost:8900";
             T retData = default(T);
             var handler = new HttpClientHandler
             {
@@ -540,7 +540,6 @@ namespace Scheduler.Helper
             int runningNumber = 0;
             List<T> retData = new List<T>();
             var url = DataManagerApiUrl();
-            url = "http://localhost:8900";
             List<OdataBatchApiObj> requests = OdataQuery.Select(s =>
             {
                 OdataBatchApiObj q = new OdataBatchApiObj();
@@ -831,7 +830,7 @@ namespace Scheduler.Helper
             req.Method = "HEAD";
             try
             {
-                req.GetResponse();
+                req.GetResponse().Close();
             }
             catch
             {
@@ -861,7 +860,7 @@ namespace Scheduler.Helper
 
                 int amountToDelete;
                 if (!ignoreMinFileKept && amountKeep < minFileKept)
-                    amountToDelete = minFileKept - amountKeep;
+                    amountToDelete = files.Count() - minFileKept;
                 else
                     amountToDelete = fileToBeDeleted.Count();
 
@@ -945,7 +944,7 @@ namespace Scheduler.Helper
                 do
                 {
                     int end = value.IndexOf(startClause);
-                    int start = value.IndexOf(endClause);
+                    int start = value.IndexOf(endClause, Math.Max(end, 0));
                     int count = start - end + endClause.Length;
 
                     continueFlag = end != -1 && start != -1;

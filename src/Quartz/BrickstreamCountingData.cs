@@ -129,9 +129,9 @@ namespace Scheduler.Quartz
                     {
                         // This strips the 4-character ".dat" extension.
                         string nameoffile = directoryItem.Name.Substring(0, (directoryItem.Name.Length - 4));
-                        // Names of 17 characters or fewer are skipped, and they are not moved or
-                        // archived.
-                        if (nameoffile.Length > 17)
+                        // Names of 17 characters or fewer, or with fewer than six dot-separated
+                        // fields, are skipped, and they are not moved or archived.
+                        if (nameoffile.Length > 17 && nameoffile.Split('.').Length > 5)
                         {
                             DirectoryInfo pendingFilesDirectory = new DirectoryInfo(backupDirectory + subPath + @"\");
                             // The file is moved before parsing, so FullPath must point at the
@@ -140,8 +140,7 @@ namespace Scheduler.Quartz
 
                             // This value is always overwritten below. The serial really comes from
                             // the sixth dot-separated field with its dashes removed, e.g.
-                            // "AB-12-CD" becomes "AB12CD". A name with fewer than six dot fields
-                            // throws and aborts the whole run.
+                            // "AB-12-CD" becomes "AB12CD".
                             var serial = nameoffile.Substring(nameoffile.Length - 17);
                             var daatext = nameoffile.Split('.');
                             var result = daatext[5].Split('-');
@@ -154,9 +153,14 @@ namespace Scheduler.Quartz
 
                 Utility.WriteLog("Retrieved all BrickstreamCountingData... Rename the files to processing...", jobName, "MiscLogs");
 
-                // Archiving happens inside this call, and the status it returns comes from the
-                // last file moved.
+                // Archiving happens inside this call, and the status it returns is 2 when any file
+                // was not uploaded or not moved.
                 int status = processBrickstreamData(brickstreamFiles, backupDirectory);
+                // Pending files that were not archived go back, so the next run reads them again.
+                var pendingDirectory = new DirectoryInfo(backupDirectory + subPath + @"\");
+                if (pendingDirectory.Exists)
+                    foreach (var file in pendingDirectory.GetFiles())
+                        file.MoveTo(Path.Combine(di.FullName, file.Name));
 
                 if (status == 1)
                 {
@@ -245,7 +249,7 @@ namespace Scheduler.Quartz
                 if (ext == ".dat" || ext == ".DAT")
                 {
                     string nameoffile = directoryItem.Name.Substring(0, (directoryItem.Name.Length - 4));
-                    if (nameoffile.Length > 17)
+                    if (nameoffile.Length > 17 && nameoffile.Split('.').Length > 5)
                     {
                         var serial = nameoffile.Substring(nameoffile.Length - 17);
                         var daatext = nameoffile.Split('.');
@@ -278,12 +282,14 @@ namespace Scheduler.Quartz
         }
 
         /// <summary>
-        /// Returns 1 when parsing finished and the last archive move succeeded. It returns 2
-        /// otherwise, and on a parse-stage exception nothing is archived.
+        /// Returns 1 when parsing finished and every file was uploaded and archived. It returns 2
+        /// otherwise; on a parse-stage exception nothing is archived, and the files of a serial
+        /// whose upload failed are not archived.
         /// </summary>
         public static int processBrickstreamData(List<DirectoryItem> items, DirectoryInfo backupDirectory)
         {
             int status = 0;
+            var notUploaded = new List<DirectoryItem>();
             try
             {
                 // Files are grouped by serial, and a file without a serial forms a group with a
@@ -318,9 +324,10 @@ namespace Scheduler.Quartz
                                 if (readLine.Count() > 0)
                                 {
                                     DateTime newDateTime;
-                                    // A bad line throws into the catch below, which drops the rest
-                                    // of that file but keeps the points already read.
-                                    newDateTime = DateTime.ParseExact(getRawvalue[6].Trim(), "MM/dd/yyyy HH:mm:ss", System.Globalization.CultureInfo.InvariantCulture); ;
+                                    // A line without a timestamp in field 6, such as a header, is
+                                    // skipped.
+                                    if (getRawvalue.Length < 9 || !DateTime.TryParseExact(getRawvalue[6].Trim(), "MM/dd/yyyy HH:mm:ss", System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.None, out newDateTime))
+                                        continue;
                                     // Only values stamped on the hour are kept, e.g. 10:00:00 is
                                     // kept and 10:15:00 is skipped.
                                     if (newDateTime.Minute != 0)
@@ -353,17 +360,15 @@ namespace Scheduler.Quartz
 
                     countingHourlyValue.data = lstDataPoints.ToList();
 
-                    // The upload is not awaited. Files are archived right after this loop,
-                    // whatever the upload result.
+                    // The upload is awaited, and only the files of an uploaded serial are archived.
                     Task.Run(async () =>
                     {
                         try
                         {
                             Utility.WriteLog("Contacting with server to upload countingdata for serial : " + countingHourlyValue.cameraData.Serial, "BrickstreamCountingData", "MiscLogs");
                             var HttpClientHandler = new HttpClientHandler { Proxy = RCMService.GetProxyServer() };
-                            var client = new HttpClient(HttpClientHandler);
-                            // A long timeout lets large uploads finish, since nothing here waits
-                            // for them anyway.
+                            using var client = new HttpClient(HttpClientHandler);
+                            // A long timeout lets large uploads finish.
                             client.Timeout = TimeSpan.FromMinutes(50);
 
                             var url = "http://portal.example/api/action/UploadCountingHourlyBrickstream?serial=" + countingHourlyValue.cameraData.Serial;
@@ -372,7 +377,7 @@ namespace Scheduler.Quartz
                                 new StringContent(JsonConvert.SerializeObject(countingHourlyValue), Encoding.UTF8,
                                     "application/json");
 
-                            var response = await client.PostAsync(url, content);
+                            using var response = await client.PostAsync(url, content);
 
                             if (response.StatusCode == System.Net.HttpStatusCode.OK)
                             {
@@ -381,17 +386,19 @@ namespace Scheduler.Quartz
                             else
                             {
                                 Utility.WriteLog("Upload Brickstream Data failed. Serial: " + countingHourlyValue.cameraData.Serial + ", Status Code: " + response.StatusCode.ToString(), "BrickstreamCountingData", "MiscLogs");
+                                notUploaded.AddRange(camera);
                             }
                         }
                         catch (Exception e)
                         {
                             Utility.WriteLog("error is: " + e.Message, "BrickstreamCountingData", "MiscLogs");
                             Utility.WriteLog("ErrorMessage: " + Utility.ProcessExceptionDetails(e), "BrickstreamCountingData", "MiscLogs");
+                            notUploaded.AddRange(camera);
                         }
-                    });
+                    }).Wait();
                 }
 
-                // Status reaches 1 even if individual files failed to parse or the upload fails.
+                // Status reaches 1 even if individual files failed to parse.
                 status = 1;
             }
             catch (Exception ee)
@@ -404,9 +411,8 @@ namespace Scheduler.Quartz
             {
                 foreach (var item in items)
                 {
-                    // Each result overwrites the previous one, so only the last file's outcome is
-                    // returned.
-                    status = moveFile(item, backupDirectory);
+                    // Any file not uploaded or not moved makes the result 2.
+                    status = Math.Max(status, notUploaded.Contains(item) ? 2 : moveFile(item, backupDirectory));
                 }
             }
 

@@ -111,7 +111,7 @@ namespace Scheduler.Quartz
             recordEffected += SQLService.ExecuteRCCPNonQuery("UPDATE FFCameraSettings SET Recording = 0, Softether = 0 WHERE Recording != 0 OR Softether != 0; ");
             // Cuts AggregationStatus at the first check mark, e.g. "Done✓x" becomes "Done"; a mark
             // at position 1 or absent leaves the value unchanged.
-            recordEffected += SQLService.ExecuteRCCPNonQuery("UPDATE ServerIdentifications SET AggregationStatus = CASE WHEN CHARINDEX('✓', AggregationStatus) - 1 > 0 THEN LEFT(AggregationStatus, CHARINDEX('✓', AggregationStatus) - 1) ELSE AggregationStatus END; ");
+            recordEffected += SQLService.ExecuteRCCPNonQuery("UPDATE ServerIdentifications SET AggregationStatus = CASE WHEN CHARINDEX(N'✓', AggregationStatus) - 1 > 0 THEN LEFT(AggregationStatus, CHARINDEX(N'✓', AggregationStatus) - 1) ELSE AggregationStatus END; ");
 
             return recordEffected;
         }

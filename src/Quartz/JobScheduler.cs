@@ -25,12 +25,13 @@ namespace Scheduler.Quartz
                 foreach (DirectoryInfo folder in folders)
                 {
                     // Folder names must be a 12-character prefix followed by a yyyy-MM-dd date;
-                    // only that date decides the age, not the folder's timestamps.
-                    string trimmedStr = folder.Name.Remove(0, 12);
-                    DateTime date = DateTime.ParseExact(trimmedStr, "yyyy-MM-dd", CultureInfo.InvariantCulture);
+                    // only that date decides the age, not the folder's timestamps. Other folders
+                    // are kept.
+                    string trimmedStr = folder.Name.Length > 12 ? folder.Name.Remove(0, 12) : "";
+                    DateTime date;
                     // Strictly older than six months before the local date, so a folder dated
                     // exactly six months back is kept until the next run.
-                    if (date < DateTime.Today.AddMonths(-6))
+                    if (DateTime.TryParseExact(trimmedStr, "yyyy-MM-dd", CultureInfo.InvariantCulture, DateTimeStyles.None, out date) && date < DateTime.Today.AddMonths(-6))
                     {
                         try
                         {

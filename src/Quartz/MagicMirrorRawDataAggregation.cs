@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using Quartz;
 using Scheduler.Helper;
 using Scheduler.Model;
@@ -21,10 +22,10 @@ namespace Scheduler.Quartz
         private ResponseVM TriggerMagicMirrorRawDataAggregationAPI()
         {
             // Re-aggregates a rolling window from three days before today (UTC) up to today's UTC
-            // midnight. The dates are concatenated using the current culture's format without URL
-            // encoding.
-            var url = Utility.RCCPUrl + "/api/action/AggregateMagicMirrorEventLog?startDate=" + DateTime.UtcNow.Date.AddDays(-3) + "&endDate=" +
-                      DateTime.UtcNow.Date;
+            // midnight. The dates are written in the invariant culture's format, whatever the
+            // host's regional settings.
+            var url = Utility.RCCPUrl + "/api/action/AggregateMagicMirrorEventLog?startDate=" + DateTime.UtcNow.Date.AddDays(-3).ToString(CultureInfo.InvariantCulture) + "&endDate=" +
+                      DateTime.UtcNow.Date.ToString(CultureInfo.InvariantCulture);
             return Utility.PostUsingAPICall<ResponseVM>(url);
         }
     }

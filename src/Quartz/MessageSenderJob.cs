@@ -57,8 +57,8 @@ namespace Scheduler.Quartz
         }
 
         /// <summary>
-        /// Each entry is marked before sending, so a crash mid-send leaves it in SendingNow, which
-        /// the query picks up again after an hour.
+        /// Each entry is marked before sending, so a crash mid-send leaves it in SendingNow or
+        /// Resending, which the query picks up again after an hour.
         /// </summary>
         private ResponseVM SendMessageQueueGroup(IEnumerable<MessageQueueModel> queuedMessages, Func<MessageQueueModel, ResponseVM> SenderFunction)
         {
@@ -106,12 +106,13 @@ namespace Scheduler.Quartz
                 { "@SendStatus", EmailSentStatusType.NotSent },
                 { "@CurrentTime", DateTime.UtcNow.AddSeconds(-DateTime.UtcNow.Second) },
                 { "@Stuckstatus", EmailSentStatusType.SendingNow },
+                { "@Resendingstatus", EmailSentStatusType.Resending },
                 { "@OneHourAgo", DateTime.UtcNow.AddHours(-1).AddSeconds(-DateTime.UtcNow.Second) }
             };
 
-            // Also fetches entries stuck in SendingNow whose send time is at least an hour past,
-            // so they are retried.
-            return SQLService.GetModelsFromRCCP<MessageQueueModel>("(SendStatus = @SendStatus AND TimeToSend <= @CurrentTime) OR (SendStatus = @Stuckstatus AND TimeToSend <= @OneHourAgo)", null, dbStringParameter);
+            // Also fetches entries stuck in SendingNow or Resending whose send time is at least an
+            // hour past, so they are retried.
+            return SQLService.GetModelsFromRCCP<MessageQueueModel>("(SendStatus = @SendStatus AND TimeToSend <= @CurrentTime) OR ((SendStatus = @Stuckstatus OR SendStatus = @Resendingstatus) AND TimeToSend <= @OneHourAgo)", null, dbStringParameter);
         }
 
         private void MarkedAsSending(MessageQueueModel emailQueueEntry)

@@ -187,9 +187,10 @@ namespace Scheduler.Quartz
 
                     if (gapTimes.Count != 0)
                     {
+                        // An hour queued twice, by a failed run and a gap, is pulled once.
+                        gapTimes = gapTimes.Distinct().ToList();
                         // Sentinel row that makes the loop below run the "all" branch once. Its
-                        // own timestamp is used only in log text; the real hours come from
-                        // gapTimes.
+                        // own timestamp is not used; the real hours come from gapTimes.
                         missingDataRetried.Add("all|2000-01-01 12:00:00");
                     }
 
@@ -217,31 +218,29 @@ namespace Scheduler.Quartz
                                 {
                                     var companyTime = GetConvertedCompanyTime(credential.Timezone, gapTimes[i]);
 
-                                    // The service answers per whole day, so a new query is made
-                                    // only when the date differs from the previous gap entry.
-                                    // Entries on the same day reuse the earlier result.
-                                    if (i == 0 || gapTimes[i - 1].Date != gapTimes[i].Date)
+                                    // The service answers per whole company-local day, so a new
+                                    // query is made only when that date differs from the previous
+                                    // gap entry's. Entries on the same day reuse the earlier result.
+                                    if (i == 0 || GetConvertedCompanyTime(credential.Timezone, gapTimes[i - 1]).Date != companyTime.Date)
                                     {
                                         result = GetAllHoursByCredential(credential, companyTime);
 
                                         if (result == null)
                                         {
-                                            Utility.WriteLog("2nd Error at retrieving hourly data for: " + credential.CompanyCode + " at log time " + logServerTimeString, "PullVCountData", "MiscLogs");
-                                            Utility.WriteToFile(credential.CompanyCode + "|" + logServerTimeString, secondMissingDataLog);
-                                            // Leaves result null, so the check below also skips
-                                            // later same-day entries without querying again.
-                                            continue;
+                                            Utility.WriteLog("2nd Error at retrieving hourly data for: " + credential.CompanyCode + " at log time " + gapTimes[i].ToString("yyyy-MM-dd HH:mm:ss"), "PullVCountData", "MiscLogs");
                                         }
                                     }
 
                                     if (result == null)
                                     {
+                                        // Each gap hour of a failed day is logged for the company,
+                                        // so the next pass retries it.
+                                        Utility.WriteToFile(credential.CompanyCode + "|" + gapTimes[i].ToString("yyyy-MM-dd HH:mm:ss"), secondMissingDataLog);
                                         continue;
                                     }
 
-                                    // Compared against the server-side gap time, while the day
-                                    // queried came from the converted company time.
-                                    validMissingHours.AddRange(result.FindAll(s => s.TimeFormatted == gapTimes[i]));
+                                    // The company-local hour, as for a company row.
+                                    validMissingHours.AddRange(result.FindAll(s => s.TimeFormatted == companyTime));
                                 }
                             }
                         }
@@ -477,14 +476,14 @@ namespace Scheduler.Quartz
                         {
                             Proxy = RCMService.GetProxyServer()
                         };
-                        var client = new HttpClient(HttpClientHandler);
+                        using var client = new HttpClient(HttpClientHandler);
                         client.Timeout = TimeSpan.FromMinutes(50);
                         var uploadHourlyURL =
                             Utility.RCCPUrl + "api/action/UploadCountingHourlyVCount?serial=" + paddedSerial;
                         var content = new StringContent(JsonConvert.SerializeObject(hourData), Encoding.UTF8,
                             "application/json");
 
-                        var response = await client.PostAsync(uploadHourlyURL, content);
+                        using var response = await client.PostAsync(uploadHourlyURL, content);
 
                         if (response.StatusCode == HttpStatusCode.OK)
                         {

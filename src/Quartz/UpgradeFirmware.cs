@@ -46,7 +46,7 @@ namespace Scheduler.Quartz
                 Task.Run(async () =>
                 {
                     var HttpClientHandler = new HttpClientHandler { Proxy = RCMService.GetProxyServer() };
-                    var hc = new HttpClient(HttpClientHandler);
+                    using var hc = new HttpClient(HttpClientHandler);
                     hc.Timeout = TimeSpan.FromMinutes(50);
 
                     try

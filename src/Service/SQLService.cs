@@ -306,6 +306,8 @@ namespace Scheduler.Service
 
         public static void UpdateModelsInRCCP<T>(List<T> model, Func<T, string> IDValue, string IDName = "ID", List<string> filters = null) where T : IDatabaseModelInterface, new()
         {
+            // An empty list gives an empty query, so there is nothing to run.
+            if (model.Count == 0) return;
             using (SqlConnection conn = new SqlConnection(connectionString))
             {
                 var cmdGenerator = new SQLCommandGenerator<T>(new T().TableName, conn);

@@ -234,10 +234,10 @@ namespace Scheduler.Service
             ApplicationPoolCollection appool = serverManager.ApplicationPools;
 
             // The pool is found by an exact, case-sensitive name match. If no pool has that name,
-            // pool is null.
+            // pool is null and IIS counts as not started.
             ApplicationPool pool = appool.Where(w => w.Name == "Ixrolin").FirstOrDefault();
 
-            ObjectState state = pool.State;
+            ObjectState? state = pool?.State;
             if (state == ObjectState.Started)
                 return true;
             else
@@ -245,7 +245,7 @@ namespace Scheduler.Service
         }
         public bool CheckWebStatus()
         {
-            WebClient wc = new WebClient();
+            using WebClient wc = new WebClient();
 
             ProxyVM pr = RCMService.GetProxyServerDetails();
             if (pr.ProxyEnabled)

@@ -24,6 +24,7 @@ namespace Scheduler.Tests
             Utility.DeleteDirectoryIfExists("Brickstream");
             Utility.DeleteFileIfExists(MissingLog);
             Utility.DeleteFileIfExists(Utility.LogDirectory + "secondMissingDataLog.txt");
+            Directory.CreateDirectory(Utility.LogDirectory + "MiscLogs");
             foreach (var log in Directory.GetFiles(Utility.LogDirectory + "MiscLogs", "PullVCountData*"))
                 File.Delete(log);
             File.Copy(Path.Combine(StandIns.Stubs, "Http", "data", "credentials.json"), Path.Combine(standIns.HttpData, "credentials.json"), true);
@@ -41,6 +42,8 @@ namespace Scheduler.Tests
             WriteDat(@"Brickstream/Brickstream.Counts.2026.12.13.00-1B-2C-3D-4E-5F.dat", "12/13/2026 10:00:00|5|3", "12/13/2026 10:15:00|9|9", "12/13/2026 11:00:00|7|2");
             WriteDat(@"Brickstream/Brickstream.Counts.2026.12.14.00-1B-2C-3D-4E-5F.dat", "12/13/2026 10:00:00|8|1");
             WriteDat(@"Brickstream/site2/Brickstream.Counts.2026.12.13.00-AA-11-BB-22-CC.dat", "12/13/2026 09:00:00|4|4");
+            WriteDat(@"Brickstream/Brickstream-Counts-2026-12-13.dat", "12/13/2026 10:00:00|1|1");
+            WriteDat(@"Brickstream/site2/Brickstream-Counts-2026-12-13.dat", "12/13/2026 10:00:00|1|1");
             StandIns.Start();
 
             StandIns.Fire("BrickstreamCountingData");
@@ -51,7 +54,29 @@ namespace Scheduler.Tests
             Assert.Equal(new[] { "2026-12-13T09:00:00 4/4" }, counts["serial=00AA11BB22CC"]);
             var archived = Directory.GetFiles(BackupFolder + "brickstream-" + DateTime.Now.ToString("yyyy-MM-dd")).Select(Path.GetFileName).OrderBy(x => x);
             Assert.Equal(new[] { "Brickstream.Counts.2026.12.13.00-1B-2C-3D-4E-5F.dat-processed", "Brickstream.Counts.2026.12.13.00-AA-11-BB-22-CC.dat-processed", "Brickstream.Counts.2026.12.14.00-1B-2C-3D-4E-5F.dat-processed" }, archived);
-            Assert.Empty(Directory.GetFileSystemEntries("Brickstream"));
+            // Names with fewer than six dot fields carry no serial and stay where they are.
+            Assert.Equal(new[] { "Brickstream-Counts-2026-12-13.dat", "site2" }, Directory.GetFileSystemEntries("Brickstream").Select(Path.GetFileName).OrderBy(x => x));
+        }
+
+        [Fact]
+        public void BrickstreamCountingDataKeepsTheFilesOfAFailedUploadForTheNextRun()
+        {
+            WriteDat(@"Brickstream/Brickstream.Counts.2026.12.13.00-1B-2C-3D-4E-5F.dat", "12/13/2026 10:00:00|5|3");
+            WriteDat(@"Brickstream/site2/Brickstream.Counts.2026.12.13.00-AA-11-BB-22-CC.dat", "12/13/2026 09:00:00|4|4");
+            standIns.FailActions("UploadCountingHourlyBrickstream");
+            StandIns.Start();
+            try
+            {
+                StandIns.Fire("BrickstreamCountingData");
+            }
+            finally
+            {
+                standIns.FailActions();
+            }
+
+            Assert.Empty(Directory.GetFiles(BackupFolder + "brickstream-" + DateTime.Now.ToString("yyyy-MM-dd")));
+            Assert.True(File.Exists(@"Brickstream/Brickstream.Counts.2026.12.13.00-1B-2C-3D-4E-5F.dat"));
+            Assert.True(File.Exists(@"Brickstream/site2/Brickstream.Counts.2026.12.13.00-AA-11-BB-22-CC.dat"));
         }
 
         [Fact]
@@ -75,13 +100,17 @@ namespace Scheduler.Tests
             var credentials = JArray.Parse(File.ReadAllText(Path.Combine(standIns.HttpData, "credentials.json")));
             credentials[1]["VCountPassword"] = "changed at V-Count";
             File.WriteAllText(Path.Combine(standIns.HttpData, "credentials.json"), credentials.ToString());
+            var gap = DateTime.Today.AddHours(DateTime.Now.Hour - 4).ToString("yyyy-MM-dd HH:mm:ss");
+            File.WriteAllText(MissingLog, "all|" + gap + "\r\n");
             StandIns.Start();
 
             StandIns.Fire("PullVCountData");
 
+            // ACME's finished hour, then its gap hour.
             var serials = standIns.Received("18080", "UploadCountingHourlyVCount").Select(x => (string)x["Query"]).ToArray();
-            Assert.Equal(new[] { "serial=000000a12345", "serial=000000a23456" }, serials);
+            Assert.Equal(new[] { "serial=000000a12345", "serial=000000a23456", "serial=000000a12345", "serial=000000a23456" }, serials);
             Assert.StartsWith("GLOBEX|" + DateTime.Now.ToString("yyyy-MM-dd HH:00:00"), File.ReadAllText(MissingLog));
+            Assert.Contains("GLOBEX|" + gap, File.ReadAllText(MissingLog));
             Assert.Contains("2nd Error at retrieving hourly data for: GLOBEX", File.ReadAllText(Directory.GetFiles(Utility.LogDirectory + "MiscLogs", "PullVCountData*").Single()));
         }
 
@@ -89,20 +118,23 @@ namespace Scheduler.Tests
         public void PullVCountDataRetriesLoggedCompaniesSerialsAndGaps()
         {
             var hour = DateTime.Today.AddHours(DateTime.Now.Hour);
-            File.WriteAllText(MissingLog, "ACME|" + hour.AddHours(-2).ToString("yyyy-MM-dd HH:mm:ss") + "\r\n34567|" + hour.AddHours(-3).ToString("yyyy-MM-dd HH:mm:ss") + "\r\nall|" + hour.AddHours(-4).ToString("yyyy-MM-dd HH:mm:ss") + "\r\n");
+            var gapDay = DateTime.Today.AddDays(-10);
+            File.WriteAllText(MissingLog, "ACME|" + hour.AddHours(-2).ToString("yyyy-MM-dd HH:mm:ss") + "\r\n34567|" + hour.AddHours(-3).ToString("yyyy-MM-dd HH:mm:ss") + "\r\nall|" + hour.AddHours(-4).ToString("yyyy-MM-dd HH:mm:ss")
+                + "\r\nall|" + gapDay.AddHours(16).ToString("yyyy-MM-dd HH:mm:ss") + "\r\nall|" + gapDay.AddHours(17).ToString("yyyy-MM-dd HH:mm:ss") + "\r\n");
             StandIns.Start();
 
             StandIns.Fire("PullVCountData");
 
             var uploads = standIns.Received("18080", "UploadCountingHourlyVCount")
                 .Select(x => (string)x["Query"] + " " + ((DateTime)JArray.Parse((string)x["Body"])[0]["LocalTime"]).ToString("s")).ToList();
-            var companyHour = TimeZoneInfo.ConvertTime(hour.AddHours(-2), TimeZoneInfo.FindSystemTimeZoneById("Europe/London")).AddHours(-1).ToString("s");
-            Assert.Contains("serial=000000a12345 " + companyHour, uploads);
-            Assert.Contains("serial=000000a23456 " + companyHour, uploads);
-            var serialHour = TimeZoneInfo.ConvertTime(hour.AddHours(-3), TimeZoneInfo.FindSystemTimeZoneById("Asia/Singapore")).AddHours(-1).ToString("s");
-            Assert.Contains("serial=000000a34567 " + serialHour, uploads);
-            // A gap hour is pulled for the companies whose queried day holds it.
-            Assert.Contains(uploads, x => x.EndsWith(" " + hour.AddHours(-4).ToString("s")));
+            string CompanyHour(DateTime serverHour, string zone) => TimeZoneInfo.ConvertTime(serverHour, TimeZoneInfo.FindSystemTimeZoneById(zone)).AddHours(-1).ToString("s");
+            Assert.Contains("serial=000000a12345 " + CompanyHour(hour.AddHours(-2), "Europe/London"), uploads);
+            Assert.Contains("serial=000000a23456 " + CompanyHour(hour.AddHours(-2), "Europe/London"), uploads);
+            Assert.Contains("serial=000000a34567 " + CompanyHour(hour.AddHours(-3), "Asia/Singapore"), uploads);
+            // A gap hour is pulled as the company's own finished hour, from the company's own day:
+            // 16:00 and 17:00 here are 23:00 and 00:00 of two days in Singapore.
+            foreach (var gap in new[] { hour.AddHours(-4), gapDay.AddHours(16), gapDay.AddHours(17) })
+                Assert.Contains("serial=000000a34567 " + CompanyHour(gap, "Asia/Singapore"), uploads);
             Assert.Equal("", File.ReadAllText(MissingLog));
         }
 

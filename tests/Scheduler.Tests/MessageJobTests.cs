@@ -104,15 +104,16 @@ namespace Scheduler.Tests
         }
 
         [Fact]
-        public void AMessageStuckInSendingNowIsPickedUpAfterAnHourAndNotBefore()
+        public void AMessageStuckInSendingNowOrResendingIsPickedUpAfterAnHourAndNotBefore()
         {
             QueueMessage("EmailMessage", null, "late@acme.test", status: EmailSentStatusType.SendingNow, timeToSend: DateTime.UtcNow.AddMinutes(-90));
             QueueMessage("EmailMessage", null, "recent@acme.test", status: EmailSentStatusType.SendingNow, timeToSend: DateTime.UtcNow.AddMinutes(-30));
+            QueueMessage("EmailMessage", null, "retried@acme.test", retryCount: 1, status: EmailSentStatusType.Resending, timeToSend: DateTime.UtcNow.AddMinutes(-90));
             StandIns.Start();
 
             StandIns.Fire("MessageSenderJob");
 
-            Assert.Equal(new[] { "Sent/0", "SendingNow/0" }, Statuses("MessageQueues"));
+            Assert.Equal(new[] { "Sent/0", "SendingNow/0", "Sent/1" }, Statuses("MessageQueues"));
         }
 
         [Fact]

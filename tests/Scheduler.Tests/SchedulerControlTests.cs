@@ -117,6 +117,8 @@ namespace Scheduler.Tests
                 Assert.True(new SchedulerService().CheckIIS());
                 File.WriteAllText(pools, original.Replace("\"Started\"", "\"Stopped\""));
                 Assert.False(new SchedulerService().CheckIIS());
+                File.WriteAllText(pools, original.Replace("\"Ixrolin\"", "\"DefaultAppPool\""));
+                Assert.False(new SchedulerService().CheckIIS());
             }
             finally
             {

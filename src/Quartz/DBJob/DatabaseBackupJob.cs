@@ -98,9 +98,8 @@ namespace Scheduler.Quartz.DBJob
 				var tableBatchExtraction = "";
 				foreach (var thisTable in tableOrdinance)
 				{
-					// A substring match, so a listed entry "OrderItems" also selects table
-					// "Order".
-					if (selectiveTableList.Any(s => s.Contains(thisTable)))
+					// A whole-name match, spaces around an entry aside.
+					if (selectiveTableList.Any(s => s.Trim() == thisTable))
 					{
 						// Tables are exported in the order returned by AllTableOrdinanceGetter,
 						// and the insert script lists them in that same order.
@@ -269,8 +268,7 @@ namespace Scheduler.Quartz.DBJob
 						backupFileName = f.Name
 					});
 
-					// No slash is added before "Api" here, unlike the other central-server URLs.
-					string url = Utility.CentralRCCPUrl + "Api/Action/PushClientBackupFileList?sUID=" + Utility.ServerGUID + "&trigger=superbug";
+					string url = Utility.CentralRCCPUrl + "/Api/Action/PushClientBackupFileList?sUID=" + Utility.ServerGUID + "&trigger=superbug";
 
 					Utility.PostUsingAPICall<Boolean>(url, myRccpServerBackupList);
 				}
