@@ -62,7 +62,12 @@ namespace Scheduler.Model
             public DateTime TimeFormatted { get; set; }
             public int In { get; set; }
             public int Out { get; set; }
-
+            /// <summary>
+            /// The server time of the missing-log row that a retried hour came from; null for the
+            /// current hour.
+            /// </summary>
+            [JsonIgnore]
+            public string LogServerTime { get; set; }
         }
 
         public class Door

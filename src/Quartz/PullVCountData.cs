@@ -157,6 +157,8 @@ namespace Scheduler.Quartz
                     // entry; both are handled below.
                     var missingLogArray = missingLog.Split('\n').ToList();
                     var secondMissingDataLog = Utility.LogDirectory + "secondMissingDataLog.txt";
+                    // A pass that recovered nothing left its rows here; they are still in the main log.
+                    Utility.DeleteFileIfExists(secondMissingDataLog);
                     Utility.CreateFileIfNotExists(secondMissingDataLog);
                     var missingDataRetried = new List<string>();
                     var gapTimes = new List<DateTime>();
@@ -240,7 +242,9 @@ namespace Scheduler.Quartz
                                     }
 
                                     // The company-local hour, as for a company row.
-                                    validMissingHours.AddRange(result.FindAll(s => s.TimeFormatted == companyTime));
+                                    var found = result.FindAll(s => s.TimeFormatted == companyTime);
+                                    found.ForEach(s => s.LogServerTime = gapTimes[i].ToString("yyyy-MM-dd HH:mm:ss"));
+                                    validMissingHours.AddRange(found);
                                 }
                             }
                         }
@@ -260,6 +264,7 @@ namespace Scheduler.Quartz
                             }
 
                             // get missing hourly data for store with wrong serial number 
+                            result.ForEach(s => s.LogServerTime = logServerTimeString);
                             validMissingHours.AddRange(result.FindAll(s => s.TimeFormatted == logCompanyLocalTime));
                         }
                         else if (dataInfo[0] != "")
@@ -287,6 +292,7 @@ namespace Scheduler.Quartz
                                 {
                                     Utility.WriteToFile(dataInfo[0] + "|" + logServerTimeString, secondMissingDataLog);
                                     Utility.WriteLog(dataInfo[0] + " does not exist or there was an error.", "PullVCountData", "MiscLogs");
+                                    return;
                                 }
 
                                 // The body is a JSON string, so its quotes are removed to get the
@@ -311,6 +317,7 @@ namespace Scheduler.Quartz
                                     {
                                         // get missing hourly data for store with wrong serial number 
                                         int rawSerial = Int32.Parse(dataInfo[0]);
+                                        result.ForEach(s => s.LogServerTime = logServerTimeString);
                                         // Only the one counter's hour is kept. The serial is
                                         // compared as an integer against Store, so leading zeros
                                         // and padding do not matter.
@@ -494,16 +501,16 @@ namespace Scheduler.Quartz
                         {
                             Utility.WriteLog("VCount camera not found for " + data.Store.ToString() + ". Missing data logged for " + serial,
                                 "PullVCountData", "MiscLogs");
-                            // The row is keyed by serial with the current hour, so a retry goes
-                            // through the serial lookup branch.
-                            Utility.WriteToFile(serial + "|" + DateTime.Now.ToString("yyyy-MM-dd HH:00:00"),
+                            // The row is keyed by serial with the hour's own log time (the current
+                            // hour in the first pass), so a retry goes through the serial lookup branch.
+                            Utility.WriteToFile(serial + "|" + (data.LogServerTime ?? DateTime.Now.ToString("yyyy-MM-dd HH:00:00")),
                                 missingDataLog);
                         }
                         else
                         {
                             Utility.WriteLog("Failed to upload hourly data for: " + data.Store.ToString() + ", Status Code: " + response.StatusCode.ToString() + ". Missing data logged for " + serial,
                                 "PullVCountData", "MiscLogs");
-                            Utility.WriteToFile(serial + "|" + DateTime.Now.ToString("yyyy-MM-dd HH:00:00"),
+                            Utility.WriteToFile(serial + "|" + (data.LogServerTime ?? DateTime.Now.ToString("yyyy-MM-dd HH:00:00")),
                                 missingDataLog);
                         }
                     }
@@ -511,8 +518,11 @@ namespace Scheduler.Quartz
                 catch (Exception e)
                 {
                     // Any exception stops the remaining uploads in this batch and queues an "all"
-                    // row for the current hour instead.
-                    Utility.WriteToFile("all|" + DateTime.Now.ToString("yyyy-MM-dd HH:00:00"), missingDataLog);
+                    // row for each hour of the batch instead (the current hour in the first pass).
+                    foreach (var logServerTime in validHours.Select(s => s.LogServerTime ?? DateTime.Now.ToString("yyyy-MM-dd HH:00:00")).Distinct())
+                    {
+                        Utility.WriteToFile("all|" + logServerTime, missingDataLog);
+                    }
                     Utility.WriteLog("Error is: " + e.Message + ". Missing data logged for all.", "PullVCountData",
                         "MiscLogs");
                     Utility.WriteLog("ErrorMessage: " + Utility.ProcessExceptionDetails(e), "PullVCountData",

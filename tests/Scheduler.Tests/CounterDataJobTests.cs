@@ -101,8 +101,12 @@ namespace Scheduler.Tests
             credentials[1]["VCountPassword"] = "changed at V-Count";
             File.WriteAllText(Path.Combine(standIns.HttpData, "credentials.json"), credentials.ToString());
             var gap = DateTime.Today.AddHours(DateTime.Now.Hour - 4).ToString("yyyy-MM-dd HH:mm:ss");
-            File.WriteAllText(MissingLog, "all|" + gap + "\r\n");
+            // A first run recovers nothing: GLOBEX fails for both its hours.
+            File.WriteAllText(MissingLog, "GLOBEX|" + gap + "\r\n");
             StandIns.Start();
+            StandIns.Fire("PullVCountData");
+            standIns.Forget();
+            File.WriteAllText(MissingLog, "all|" + gap + "\r\n");
 
             StandIns.Fire("PullVCountData");
 
@@ -110,7 +114,7 @@ namespace Scheduler.Tests
             var serials = standIns.Received("18080", "UploadCountingHourlyVCount").Select(x => (string)x["Query"]).ToArray();
             Assert.Equal(new[] { "serial=000000a12345", "serial=000000a23456", "serial=000000a12345", "serial=000000a23456" }, serials);
             Assert.StartsWith("GLOBEX|" + DateTime.Now.ToString("yyyy-MM-dd HH:00:00"), File.ReadAllText(MissingLog));
-            Assert.Contains("GLOBEX|" + gap, File.ReadAllText(MissingLog));
+            Assert.Single(File.ReadAllLines(MissingLog), "GLOBEX|" + gap);
             Assert.Contains("2nd Error at retrieving hourly data for: GLOBEX", File.ReadAllText(Directory.GetFiles(Utility.LogDirectory + "MiscLogs", "PullVCountData*").Single()));
         }
 
@@ -136,6 +140,27 @@ namespace Scheduler.Tests
             foreach (var gap in new[] { hour.AddHours(-4), gapDay.AddHours(16), gapDay.AddHours(17) })
                 Assert.Contains("serial=000000a34567 " + CompanyHour(gap, "Asia/Singapore"), uploads);
             Assert.Equal("", File.ReadAllText(MissingLog));
+        }
+
+        [Fact]
+        public void PullVCountDataRequeuesAFailedRetryOnceUnderTheHourItCameFrom()
+        {
+            var hour = DateTime.Today.AddHours(DateTime.Now.Hour);
+            File.WriteAllText(MissingLog, "ACME|" + hour.AddHours(-3).ToString("yyyy-MM-dd HH:mm:ss") + "\r\n99999|" + hour.AddHours(-2).ToString("yyyy-MM-dd HH:mm:ss") + "\r\n");
+            standIns.FailActions("UploadCountingHourlyVCount?serial=000000a12345");
+            StandIns.Start();
+            try
+            {
+                StandIns.Fire("PullVCountData");
+            }
+            finally
+            {
+                standIns.FailActions();
+            }
+
+            // An unknown serial is queued once; a failed upload keeps the hour it was retried for.
+            var expected = new[] { "12345|" + hour.AddHours(-3).ToString("yyyy-MM-dd HH:mm:ss"), "12345|" + hour.ToString("yyyy-MM-dd HH:mm:ss"), "99999|" + hour.AddHours(-2).ToString("yyyy-MM-dd HH:mm:ss") };
+            Assert.Equal(expected, File.ReadAllLines(MissingLog).Where(x => x != "").OrderBy(x => x));
         }
 
         [Fact]
