@@ -219,6 +219,7 @@ namespace Scheduler.Quartz
                                 for (int i = 0; i < gapTimes.Count; i++)
                                 {
                                     var companyTime = GetConvertedCompanyTime(credential.Timezone, gapTimes[i]);
+                                    var gapTimeString = gapTimes[i].ToString("yyyy-MM-dd HH:mm:ss");
 
                                     // The service answers per whole company-local day, so a new
                                     // query is made only when that date differs from the previous
@@ -229,7 +230,7 @@ namespace Scheduler.Quartz
 
                                         if (result == null)
                                         {
-                                            Utility.WriteLog("2nd Error at retrieving hourly data for: " + credential.CompanyCode + " at log time " + gapTimes[i].ToString("yyyy-MM-dd HH:mm:ss"), "PullVCountData", "MiscLogs");
+                                            Utility.WriteLog("2nd Error at retrieving hourly data for: " + credential.CompanyCode + " at log time " + gapTimeString, "PullVCountData", "MiscLogs");
                                         }
                                     }
 
@@ -237,13 +238,13 @@ namespace Scheduler.Quartz
                                     {
                                         // Each gap hour of a failed day is logged for the company,
                                         // so the next pass retries it.
-                                        Utility.WriteToFile(credential.CompanyCode + "|" + gapTimes[i].ToString("yyyy-MM-dd HH:mm:ss"), secondMissingDataLog);
+                                        Utility.WriteToFile(credential.CompanyCode + "|" + gapTimeString, secondMissingDataLog);
                                         continue;
                                     }
 
                                     // The company-local hour, as for a company row.
                                     var found = result.FindAll(s => s.TimeFormatted == companyTime);
-                                    found.ForEach(s => s.LogServerTime = gapTimes[i].ToString("yyyy-MM-dd HH:mm:ss"));
+                                    found.ForEach(s => s.LogServerTime = gapTimeString);
                                     validMissingHours.AddRange(found);
                                 }
                             }
