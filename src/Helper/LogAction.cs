@@ -1,7 +1,7 @@
 namespace Scheduler.Helper
 {
     /// <summary>
-    /// The isTry values of Utility.LogWriter: which of the processing, success or failed files it
+    /// The logAction values of Utility.LogWriter: which of the processing, success or failed files it
     /// writes.
     /// </summary>
     public class LogAction

@@ -33,7 +33,7 @@ namespace Scheduler.Helper
 
         public static string ServerName { get; set; } = null;
 
-        public static bool IsCentralServer => ServerGUID == "36E75A14-4908-439B-ACE0-1658BE480864";
+        public static bool IsCentralServer => ServerGUID == Constant.TORTELIOServerGUID;
 
         public static string IxroLinModuleRoot()
         {
@@ -56,12 +56,12 @@ namespace Scheduler.Helper
 
         public static string ProcessExceptionDetails(Exception ex)
         {
-            string CustomedException = "\n";
+            string details = "\n";
             string innerException = ex.InnerException != null ? ex.InnerException.ToString() : "";
-            CustomedException += "| ExceptionMessage: " + ex.Message + "\n";
-            CustomedException += "| StackTrace: " + ex.StackTrace + "\n";
-            CustomedException += "| InnerException: " + innerException + "\n";
-            return CustomedException;
+            details += "| ExceptionMessage: " + ex.Message + "\n";
+            details += "| StackTrace: " + ex.StackTrace + "\n";
+            details += "| InnerException: " + innerException + "\n";
+            return details;
         }
 
         public static readonly string TemporaryDownloadDirectory = SchedulerRoot() + "TemporaryDownloadFolder\\";
@@ -76,8 +76,7 @@ namespace Scheduler.Helper
         public static string SchedulerRoot()
         {
             var bindir = SchedulerBinDirectory();
-            var SchedulerRoot = bindir.Substring(0, bindir.IndexOf("bin"));
-            return SchedulerRoot;
+            return bindir.Substring(0, bindir.IndexOf("bin"));
         }
 
         public static string DataManagerApiUrl()
@@ -111,9 +110,9 @@ namespace Scheduler.Helper
             psi.RedirectStandardInput = false;
             psi.RedirectStandardOutput = false;
 
-            Process processes = Process.Start(psi);
+            Process process = Process.Start(psi);
             if (waitForExit)
-                processes.WaitForExit();
+                process.WaitForExit();
         }
 
         public static void WriteToFileCreateNew(string filePath, string textToWrite, Encoding encoding = null)
@@ -133,9 +132,9 @@ namespace Scheduler.Helper
             WriteToFile(textsToWrite.GetJoinString("\r\n"), filePath);
         }
 
-        public static void WriteLog(IEnumerable<string> ToBeLog, string filename, string folderName = "MiscLogs")
+        public static void WriteLog(IEnumerable<string> lines, string filename, string folderName = "MiscLogs")
         {
-            WriteLog(ToBeLog.GetJoinString("\r\n"), filename, folderName);
+            WriteLog(lines.GetJoinString("\r\n"), filename, folderName);
         }
 
         public static void WriteLog(string body, string filename, string folderName = "MiscLogs")
@@ -147,10 +146,10 @@ namespace Scheduler.Helper
 
                 filename = filename + "-" + DateTime.UtcNow.ToString("dd-MM-yyyy") + ".txt";
 
-                string Directory = LogDirectory + folderName + "\\";
-                string filePath = Directory + filename;
+                string folderPath = LogDirectory + folderName + "\\";
+                string filePath = folderPath + filename;
 
-                CreateMultipleDirectoryIfNotExists(Directory);
+                CreateMultipleDirectoryIfNotExists(folderPath);
                 CreateFileIfNotExists(filePath);
 
                 body = "Datetime: " + DateTime.UtcNow.ToString("dd/MM/yyyy HH:mm:ss") + "\r\n" + body + "\r\n";
@@ -160,7 +159,7 @@ namespace Scheduler.Helper
                     file.WriteLine(body);
                 }
 
-                CleanUpOldFileByDays(Directory, 14);
+                CleanUpOldFileByDays(folderPath, 14);
             }
             catch
             { }
@@ -207,8 +206,8 @@ namespace Scheduler.Helper
         {
             string basedir = AppDomain.CurrentDomain.BaseDirectory;
             int lastIndex = basedir.ToLower().LastIndexOf("fensatix");
-            string filterString = basedir.Substring(0, lastIndex - 1);
-            return filterString + "\\";
+            string rootPath = basedir.Substring(0, lastIndex - 1);
+            return rootPath + "\\";
         }
 
         public static string GetRCCPConfig(String keyname)
@@ -324,16 +323,16 @@ namespace Scheduler.Helper
 
         #region Logger
 
-        public static void LogWriter(string method, int isTry, string exceptionMessage, string directory = null, bool append = true)
+        public static void LogWriter(string method, int logAction, string exceptionMessage, string directory = null, bool append = true)
         {
             Exception ex = null;
             if (exceptionMessage.IsNotNullOrWhiteSpace())
                 ex = new Exception(exceptionMessage);
 
-            LogWriter(method, isTry, ex, directory);
+            LogWriter(method, logAction, ex, directory);
         }
 
-        public static void LogWriter(string method, int isTry = LogAction.PerformJob, Exception exception = null, string directory = null, object exceptionObj = null, bool append = true)
+        public static void LogWriter(string method, int logAction = LogAction.PerformJob, Exception exception = null, string directory = null, object exceptionObj = null, bool append = true)
         {
             directory = directory.DefaultStringIfNullOrEmpty("FunctionLog");
             string FolderPath = SchedulerBinDirectory() + directory + "\\";
@@ -343,25 +342,25 @@ namespace Scheduler.Helper
 
                 CreateMultipleDirectoryIfNotExists(FolderPath);
 
-                string sucessFilePath = FolderPath + method + "-success.txt";
+                string successFilePath = FolderPath + method + "-success.txt";
                 string failedFilePath = FolderPath + method + "-failed.txt";
                 string processingFilePath = FolderPath + method + "-processing.txt";
                 string finalFilePath = "";
-                switch (isTry)
+                switch (logAction)
                 {
-                    case 1:
-                        finalFilePath = sucessFilePath;
+                    case LogAction.PerformJobCompleted:
+                        finalFilePath = successFilePath;
                         break;
-                    case 0:
+                    case LogAction.Exception:
                         finalFilePath = failedFilePath;
                         break;
-                    case 3:
+                    case LogAction.PerformJob:
                         finalFilePath = processingFilePath;
                         break;
                 }
 
-                if (File.Exists(sucessFilePath))
-                    File.Delete(sucessFilePath);
+                if (File.Exists(successFilePath))
+                    File.Delete(successFilePath);
                 if (File.Exists(failedFilePath))
                     File.Delete(failedFilePath);
                 if (File.Exists(processingFilePath))
@@ -382,7 +381,7 @@ namespace Scheduler.Helper
         }
 
         /// <summary>
-        /// The isTry value for a log that is always written once the work is done.
+        /// The LogWriter logAction value for a log that is always written once the work is done.
         /// </summary>
         public const int AlwaysWriteLogByCategory = LogAction.PerformJobCompleted;
 
@@ -402,14 +401,14 @@ namespace Scheduler.Helper
 
         public static DateTime ConvertToDateTime(long timestamp)
         {
-            DateTime pattern = new DateTime(1970, 1, 1, 0, 0, 0, 0);
+            DateTime epoch = new DateTime(1970, 1, 1, 0, 0, 0, 0);
             try
             {
-                return pattern.AddSeconds(Convert.ToDouble(timestamp));
+                return epoch.AddSeconds(Convert.ToDouble(timestamp));
             }
             catch
             {
-                return pattern.AddMilliseconds(Convert.ToDouble(timestamp));
+                return epoch.AddMilliseconds(Convert.ToDouble(timestamp));
             }
         }
 
@@ -611,12 +610,12 @@ namespace Scheduler.Helper
             return !json.IsNullOrEmpty() ? ReadJson<T>(json) : default(T);
         }
 
-        public static bool WriteJson(string path, object app)
+        public static bool WriteJson(string path, object value)
         {
             try
             {
                 CreateMultipleDirectoryIfNotExists(Path.GetDirectoryName(path));
-                var content = ToJsonString(app);
+                var content = ToJsonString(value);
                 File.WriteAllText(path, content);
                 return true;
             }
@@ -657,13 +656,12 @@ namespace Scheduler.Helper
 
         public static DataTable JsonStringToTable(string jsonContent)
         {
-            DataTable dt = (DataTable)JsonConvert.DeserializeObject(jsonContent, (typeof(DataTable)));
-            return dt;
+            return (DataTable)JsonConvert.DeserializeObject(jsonContent, (typeof(DataTable)));
         }
 
-        public static string ToJsonString(object app)
+        public static string ToJsonString(object value)
         {
-            return JsonConvert.SerializeObject(app, Newtonsoft.Json.Formatting.Indented,
+            return JsonConvert.SerializeObject(value, Newtonsoft.Json.Formatting.Indented,
                 new JsonSerializerSettings
                 {
                     DefaultValueHandling = DefaultValueHandling.Include,
@@ -707,7 +705,7 @@ namespace Scheduler.Helper
 
             private T MapRow(IDataReader reader)
             {
-                var type = new T();
+                var item = new T();
                 foreach (PropertyInfo propInfo in typeof(T).GetProperties())
                 {
                     if (ColumnExists(reader, propInfo.Name))
@@ -717,17 +715,17 @@ namespace Scheduler.Helper
                         {
                             if (propInfo.PropertyType.Name == "Boolean")
                             {
-                                bool? anyTypeValue = Convert.ToBoolean(reader[ordinal]);
-                                propInfo.SetValue(type, anyTypeValue, null);
+                                bool? boolValue = Convert.ToBoolean(reader[ordinal]);
+                                propInfo.SetValue(item, boolValue, null);
                             }
                             else
                             {
-                                propInfo.SetValue(type, reader[ordinal], null);
+                                propInfo.SetValue(item, reader[ordinal], null);
                             }
                         }
                     }
                 }
-                return type;
+                return item;
             }
         }
 
@@ -761,14 +759,14 @@ namespace Scheduler.Helper
 
             private Dictionary<string, object> MapRow(IDataReader reader)
             {
-                var type = new Dictionary<string, object>();
+                var row = new Dictionary<string, object>();
                 for (int i = 0; i < reader.FieldCount; i++)
                 {
                     string key = reader.GetName(i);
                     key = key.DefaultStringIfNullOrEmpty("Column" + i);
-                    type.Add(key, reader[i]);
+                    row.Add(key, reader[i]);
                 }
-                return type;
+                return row;
             }
         }
 
@@ -883,17 +881,17 @@ namespace Scheduler.Helper
 
         public static ResponseVM DeleteFileIfExists(string path)
         {
-            ResponseVM anyReturn = new ResponseVM();
+            ResponseVM response = new ResponseVM();
             if (File.Exists(path))
             {
                 File.Delete(path);
-                anyReturn.IsSuccessful = true;
+                response.IsSuccessful = true;
             }
             else
             {
-                anyReturn.ErrorMessage = "File not found";
+                response.ErrorMessage = "File not found";
             }
-            return anyReturn;
+            return response;
         }
 
         public static bool DeleteDirectoryIfExists(string dirPath)
@@ -943,19 +941,19 @@ namespace Scheduler.Helper
                 bool continueFlag = true;
                 do
                 {
-                    int end = value.IndexOf(startClause);
-                    int start = value.IndexOf(endClause, Math.Max(end, 0));
-                    int count = start - end + endClause.Length;
+                    int startIndex = value.IndexOf(startClause);
+                    int endIndex = value.IndexOf(endClause, Math.Max(startIndex, 0));
+                    int count = endIndex - startIndex + endClause.Length;
 
-                    continueFlag = end != -1 && start != -1;
+                    continueFlag = startIndex != -1 && endIndex != -1;
                     if (continueFlag)
                     {
-                        var repalceValue = value.Substring(end, count);
-                        var tmpValue = repalceValue.Substring(startClause.Length, repalceValue.Length - startClause.Length - endClause.Length);
+                        var clause = value.Substring(startIndex, count);
+                        var innerText = clause.Substring(startClause.Length, clause.Length - startClause.Length - endClause.Length);
                         var replacement = "";
-                        if (tmpValue.Contains("/"))
+                        if (innerText.Contains("/"))
                             replacement = "\n";
-                        value = value.Replace(repalceValue, replacement);
+                        value = value.Replace(clause, replacement);
                     }
                 } while (continueFlag);
             }
@@ -972,8 +970,7 @@ namespace Scheduler.Helper
                 {
                     sb.Append(hash[i].ToString("x2"));
                 }
-                var result = sb.ToString();
-                return result;
+                return sb.ToString();
             }
         }
 

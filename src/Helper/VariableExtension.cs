@@ -32,7 +32,7 @@ namespace Scheduler.Helper
         public static DateTime GetDayOfGivenWeek(this DateTime dateTime, DayOfWeek dayOfWeek = DayOfWeek.Monday, int WhichWeek = 0)
         {
             // Sunday counts as 0, so asking for Monday from a Sunday moves forward: Sunday 7th,
-            // Monday, week 0 gives 7 - 7*0 + 1 - 0 = +1, the 8th.
+            // Monday, week 0 gives 0*7 + 1 - 0 = +1, the 8th.
             var changeDay = WhichWeek * 7 + (int)dayOfWeek - (int)dateTime.DayOfWeek;
             // The time of day and Kind are kept; only the date moves.
             return dateTime.AddDays(changeDay);

@@ -32,7 +32,7 @@ namespace Scheduler.Quartz
             string jobName = this.GetType().Name;
             try
             {
-                Utility.LogWriter(jobName, 3);
+                Utility.LogWriter(jobName, LogAction.PerformJob);
 
                 var jobDataMap = context.JobDetail.JobDataMap;
                 string BrickstreamFolderPath = jobDataMap.GetString("BrickstreamFolder");
@@ -180,13 +180,13 @@ namespace Scheduler.Quartz
                 }
                 catch (Exception e)
                 {
-                    Utility.LogWriter(jobName, 0, e);
+                    Utility.LogWriter(jobName, LogAction.Exception, e);
                     Utility.WriteLog("BrickstreamCountingData failed: Error Message " + Utility.ProcessExceptionDetails(e), jobName, "MiscLogs");
                 }
             }
             catch (Exception ex)
             {
-                Utility.LogWriter(jobName, 0, ex);
+                Utility.LogWriter(jobName, LogAction.Exception, ex);
                 Utility.WriteLog("BrickstreamCountingData failed: Error Message " + Utility.ProcessExceptionDetails(ex), jobName, "MiscLogs");
             }
         }

@@ -23,7 +23,7 @@ namespace Scheduler.Quartz
             string jobName = this.GetType().Name;
             try
             {
-                Utility.LogWriter(jobName, 3);
+                Utility.LogWriter(jobName, LogAction.PerformJob);
                 var dataMap = context.JobDetail.JobDataMap;
                 var url = dataMap.GetString("url");
                 var counterFirmwareReleaseConfigJson = dataMap.GetString("counterFirmwareReleaseConfigJson");
@@ -67,14 +67,14 @@ namespace Scheduler.Quartz
                         Utility.WriteLog("URL: " + url, "UpgradeFirmware", "MiscLogs");
                     }
                 });
-                Utility.LogWriter(jobName, 1);
+                Utility.LogWriter(jobName, LogAction.PerformJobCompleted);
                 // resultCode is normally still empty here, because the request runs in the
                 // background.
                 Utility.WriteLog(" Upgrade Firmware ended. StatusCode:" + resultCode, "UpgradeFirmware", "MiscLogs");
             }
             catch (Exception ex)
             {
-                Utility.LogWriter(jobName, 0, ex);
+                Utility.LogWriter(jobName, LogAction.Exception, ex);
                 Utility.WriteLog(" Upgrade Firmware failed: Error Message " + Utility.ProcessExceptionDetails(ex), "UpgradeFirmware", "MiscLogs");
             }
         }

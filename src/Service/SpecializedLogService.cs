@@ -150,9 +150,8 @@ namespace Scheduler.Service
             try
             {
                 var dbjl = new DatabaseJobLog(functionName, log);
-                // When ServerGUID equals this fixed value, the local post is skipped and only the
-                // central post runs.
-                if (Utility.ServerGUID != "36E75A14-4908-439B-ACE0-1658BE480864")
+                // On the central server the local post is skipped and only the central post runs.
+                if (Utility.ServerGUID != Constant.TORTELIOServerGUID)
                 {
                     // A failure of the local post is caught here, so the central post is still
                     // attempted.

@@ -26,7 +26,7 @@ namespace Scheduler.Quartz.MISCJob
             {
                 string jobName = this.GetType().Name;
                 resp = GetModelFromAPICall<ResponseVM>(RCCPUrl + "/api/action/PatchUserSiteGroupLink", true);
-                LogWriter(jobName, 1);
+                LogWriter(jobName, LogAction.PerformJobCompleted);
             }
             catch (System.Exception ex)
             {

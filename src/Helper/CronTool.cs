@@ -20,14 +20,6 @@ using Quartz;
 
 namespace Scheduler.Helper
 {
-    public class Constant
-    {
-        public const string TORTELIOServerGUID = "36E75A14-4908-439B-ACE0-1658BE480864";
-        public const string OldTORTELIOServerURL = "https://legacy.example";
-        public const string PartnerPortalURL = "http://reseller.example";
-        public const string FFCAPIServerURL = "http://service-gateway.example";
-    }
-
     #region CronMaker
 
     // class for tool to make cron query string
@@ -81,11 +73,10 @@ namespace Scheduler.Helper
                 return string.Format("0 0 {0} ? * {1}-{2} *", hour, dayOfWeekFrom.ToSubStr(), dayOfWeekTo.ToSubStr());
             }
             
-            public static string AtDateTimeEveryMonth(int date, int hour = 0, int minute = 0, int second = 0)
+            public static string AtDateTimeEveryMonth(int dayOfMonth, int hour = 0, int minute = 0, int second = 0)
             {
-                // Here date is the day of the month: AtDateTimeEveryMonth(1, 2) gives "0 0 2 1 1/1
-                // ? *", 02:00 on the 1st.
-                return string.Format("{0} {1} {2} {3} 1/1 ? *", second, minute, hour, date);
+                // AtDateTimeEveryMonth(1, 2) gives "0 0 2 1 1/1 ? *", 02:00 on the 1st.
+                return string.Format("{0} {1} {2} {3} 1/1 ? *", second, minute, hour, dayOfMonth);
             }
 
             public static string AtDateTimeEveryMonth(DayOfWeek dayOfWeek, int seqOfDayOfWeek = 0, int hour = 0, int minute = 0,int second =0,int EveryXMonth =1)
@@ -105,36 +96,12 @@ namespace Scheduler.Helper
                 return queryArr.Join(" ");
             }
 
-            /// <summary>
-            /// Despite the parameter name, this sets the minute field at index 1.
-            /// </summary>
-            public static string SetMinute(string query, int hour)
+            public static string SetMinute(string query, int minute)
             {
                 string[] queryArr = query.Split(' ');
-                queryArr[1] = hour.ToString();
+                queryArr[1] = minute.ToString();
                 return queryArr.Join(" ");
             }
     }
     #endregion
-
-    public class QueryString
-    {
-        /// <summary>
-        /// Within each branch, Day and start date, keeps the two latest rows by StartTime and
-        /// deletes the rest, only for dates older than the given number of days.
-        /// </summary>
-        public static string RemoveOldOperatingHourArchiveQuery(int days)
-        {
-            return " DELETE FROM FFBranchOperatingHourArchives "+
-                    " WHERE ID IN (" +
-                        "select ID " +
-                        " from(" +
-                        "Select *, ROW_NUMBER() OVER(PARTITION BY BranchId, Day, CAST(StartTime AS DATE) ORDER BY Day, StartTime desc) as row_no " +
-                        " from FFBranchOperatingHourArchives " +
-                        " ) as x " +
-                        " where row_no > 2 "+
-                        " and CAST(StartTime AS DATE) < " + SQLService.GetSQLDateFromUTCDate(-days) + " " +
-                    " ); ";
-        }
-    }
 }
