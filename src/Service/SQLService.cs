@@ -150,11 +150,7 @@ namespace Scheduler.Service
         #region GetList
         public static List<Dictionary<string, object>> GetListFromRCCPQuery(string command)
         {
-            List<Dictionary<string, object>> results = new List<Dictionary<string, object>>();
-
-            results = GetItemFromRCCPQueryByFunction(command, MapToDictionaryList);
-
-            return results;
+            return GetItemFromRCCPQueryByFunction(command, MapToDictionaryList);
         }
 
         internal static List<Dictionary<string, object>> MapToDictionaryList(SqlDataReader reader)
@@ -170,11 +166,7 @@ namespace Scheduler.Service
 
         public static List<T> GetListFromRCCPQuery<T>(string command, Dictionary<string, object> sqlParameters = null) where T : new()
         {
-            List<T> results = new List<T>();
-
-            results = GetItemFromRCCPQueryByFunction(command, MapToObjectList<T>, sqlParameters);
-
-            return results;
+            return GetItemFromRCCPQueryByFunction(command, MapToObjectList<T>, sqlParameters);
         }
 
         internal static List<T> MapToObjectList<T>(SqlDataReader reader) where T : new()
@@ -304,14 +296,14 @@ namespace Scheduler.Service
             }
         }
 
-        public static void UpdateModelsInRCCP<T>(List<T> model, Func<T, string> IDValue, string IDName = "ID", List<string> filters = null) where T : IDatabaseModelInterface, new()
+        public static void UpdateModelsInRCCP<T>(List<T> models, Func<T, string> IDValue, string IDName = "ID", List<string> filters = null) where T : IDatabaseModelInterface, new()
         {
             // An empty list gives an empty query, so there is nothing to run.
-            if (model.Count == 0) return;
+            if (models.Count == 0) return;
             using (SqlConnection conn = new SqlConnection(connectionString))
             {
                 var cmdGenerator = new SQLCommandGenerator<T>(new T().TableName, conn);
-                using (SqlCommand cmd = cmdGenerator.GenerateUpdateCommand(model, IDValue, IDName, filters))
+                using (SqlCommand cmd = cmdGenerator.GenerateUpdateCommand(models, IDValue, IDName, filters))
                 {
                     cmd.ExecuteNonQuery();
                 }
@@ -348,12 +340,12 @@ namespace Scheduler.Service
 
         public static string GetSystemSetting(string SettingName)
         {
-            var _settingName = $"SettingName = @SettingName";
+            var whereClause = $"SettingName = @SettingName";
             var _sqlParameters = new Dictionary<string, object>
             {
                 { "@SettingName", SettingName }
             };
-            var _settings = GetSystemSettings(_settingName, _sqlParameters);
+            var _settings = GetSystemSettings(whereClause, _sqlParameters);
             // Returns null when no row matches the name.
             return _settings.ContainsKey(SettingName) ? _settings[SettingName] : null;
         }
@@ -522,20 +514,20 @@ namespace Scheduler.Service
 
                 List<string> cols = new List<string>();
                 List<string> vals = new List<string>();
-                foreach (var temp in properties)
+                foreach (var property in properties)
                 {
 
                     // A property named ID, in any letter casing, is never part of the insert.
-                    var nameCheck = temp.Name.ToUpper().Equals("ID") ? false : true;
+                    var nameCheck = property.Name.ToUpper().Equals("ID") ? false : true;
                     if (nameCheck)
                     {
-                        var tempp = (PropertyInfo)Model.GetType().GetProperty(temp.Name);
+                        var modelProperty = Model.GetType().GetProperty(property.Name);
                         // Properties that are null or of type List<> are left out. Their columns
                         // are simply not listed rather than set to NULL.
-                        if (checkIncludeProperty(tempp, Model))
+                        if (checkIncludeProperty(modelProperty, Model))
                         {
-                            cols.Add(temp.Name);
-                            vals.Add(GetBindData(temp.Name));
+                            cols.Add(property.Name);
+                            vals.Add(GetBindData(property.Name));
                         }
                     }
                 }
@@ -549,15 +541,13 @@ namespace Scheduler.Service
                 // are not part of this text.
                 ValidateQuery(query);
 
-                var command = GetSQLCommand(query, Model, filters);
-
-                return command;
+                return GetSQLCommand(query, Model, filters);
             }
 
             public SqlCommand GenerateUpdateCommand(T Model, string whereClause, List<string> filters = null)
             {
                 var query = $"Update {tableName} set ";
-                var queryBuilder = new List<string>();
+                var setClauses = new List<string>();
 
                 // Requiring a where clause means this method never builds an update with no
                 // filter.
@@ -572,30 +562,28 @@ namespace Scheduler.Service
                     properties = properties.Where(property => filters.Contains(property.Name)).ToList();
 
 
-                foreach (var temp in properties)
+                foreach (var property in properties)
                 {
-                    var tempp = (PropertyInfo)Model.GetType().GetProperty(temp.Name);
-                    if (checkIncludeProperty(tempp, Model))
+                    var modelProperty = Model.GetType().GetProperty(property.Name);
+                    if (checkIncludeProperty(modelProperty, Model))
                     {
                         // Unlike the insert, ID is not skipped here and is set like any other
                         // non-null property.
-                        queryBuilder.Add(temp.Name + " = " + GetBindData(temp.Name));
+                        setClauses.Add(property.Name + " = " + GetBindData(property.Name));
                     }
                 }
-                query = query + queryBuilder.GetJoinString(",") + " where " + whereClause;
+                query = query + setClauses.GetJoinString(",") + " where " + whereClause;
 
                 ValidateQuery(query);
 
-                var command = GetSQLCommand(query, Model, filters);
-
-                return command;
+                return GetSQLCommand(query, Model, filters);
             }
 
             public SqlCommand GenerateUpdateCommand(List<T> Models, Func<T, string> IDValue, string IDName = "ID", List<string> filters = null)
             {
 
                 var query = $"Update {tableName} set ";
-                var queryBuilder = new List<string>();
+                var statements = new List<string>();
 
 
                 // get properties
@@ -609,51 +597,49 @@ namespace Scheduler.Service
                 for (int i = 0; i < Models.Count; i++)
                 {
                     //build one query 
-                    List<string> querybuild = new List<string>();
+                    List<string> setClauses = new List<string>();
 
 
                     var tempModel = Models[i];
-                    foreach (var temp in properties)
+                    foreach (var property in properties)
                     {
-                        var tempp = (PropertyInfo)tempModel.GetType().GetProperty(temp.Name);
-                        if (checkIncludeProperty(tempp, tempModel))
+                        var modelProperty = tempModel.GetType().GetProperty(property.Name);
+                        if (checkIncludeProperty(modelProperty, tempModel))
                         {
                             // Each placeholder gets the model's index as a suffix, such as @Name0
                             // and @Name1, so the statements in one batch never share a parameter
                             // name.
-                            querybuild.Add(temp.Name + " = " + GetBindData(temp.Name) + i.ToString());
+                            setClauses.Add(property.Name + " = " + GetBindData(property.Name) + i.ToString());
                         }
 
                     }
 
                     // The ID text is placed into the SQL as is, so string keys must already
                     // include their quotes. Example: "Update T set Name = @Name0 where ID = 5;".
-                    var modelQuery = query + querybuild.GetJoinString(",") + " where " + IDName + " = " + IDValue(tempModel) + ";";
-                    queryBuilder.Add(modelQuery);
+                    var modelQuery = query + setClauses.GetJoinString(",") + " where " + IDName + " = " + IDValue(tempModel) + ";";
+                    statements.Add(modelQuery);
                 }
 
                 // The statements are joined with no separator because each one already ends in
                 // ";". An empty list gives an empty query.
-                fullquery = queryBuilder.GetJoinString("");
+                fullquery = statements.GetJoinString("");
 
                 ValidateQuery(fullquery);
 
                 // Parameters are bound per model using the same inclusion check as above, so each
                 // placeholder gets its value.
-                var command = GetSQLCommand(fullquery, Models, filters);
-
-                return command;
+                return GetSQLCommand(fullquery, Models, filters);
 
             }
 
-            public SqlCommand GenerateSelectCommand(List<ExportViewModel> filters = null, string whereClause = "", string orderClause = "")
+            public SqlCommand GenerateSelectCommand(List<ExportViewModel> columnsToGet = null, string whereClause = "", string orderClause = "")
             {
                 string columns = $"*";
-                if (filters != null && filters.Count > 0)
+                if (columnsToGet != null && columnsToGet.Count > 0)
                 {
                     // Each column gets an alias from DisplayColumnName, so the mapper sees display
                     // names rather than database names.
-                    columns = string.Join(",",filters.Select(x => $"{x.DBColumnName} AS {x.DisplayColumnName}"));
+                    columns = string.Join(",",columnsToGet.Select(x => $"{x.DBColumnName} AS {x.DisplayColumnName}"));
                 }
                 whereClause = string.IsNullOrWhiteSpace(whereClause) ? "" : "where " + whereClause;
                 orderClause = string.IsNullOrWhiteSpace(orderClause) ? "" : "order by " + orderClause;
@@ -683,12 +669,12 @@ namespace Scheduler.Service
                 return $"@{propertyName}";
             }
 
-            private bool checkIncludeProperty(PropertyInfo temp, T Model)
+            private bool checkIncludeProperty(PropertyInfo property, T Model)
             {
                 bool _validation = false;
-                if (temp != null)
+                if (property != null)
                 {
-                    var _value = temp.GetValue(Model, null);
+                    var _value = property.GetValue(Model, null);
                     if (_value != null)
                     {
                         // Only List<> is excluded. Arrays and other collection types still pass.
@@ -717,18 +703,18 @@ namespace Scheduler.Service
                         properties = properties.Where(property => filters.Contains(property.Name)).ToList();
 
 
-                    foreach (var temp in properties)
+                    foreach (var property in properties)
                     {
                         // This uses the same filter and inclusion check as the query builders,
                         // which keeps the set of parameters in step with the placeholders.
-                        var tempp = (PropertyInfo)Model.GetType().GetProperty(temp.Name);
-                        if (checkIncludeProperty(tempp, Model))
+                        var modelProperty = Model.GetType().GetProperty(property.Name);
+                        if (checkIncludeProperty(modelProperty, Model))
                         {
 
-                            var value = Model.GetType().GetProperty(temp.Name).GetValue(Model, null);
+                            var value = Model.GetType().GetProperty(property.Name).GetValue(Model, null);
                             try
                             {
-                                command.Parameters.AddWithValue(GetBindData(temp.Name), value);
+                                command.Parameters.AddWithValue(GetBindData(property.Name), value);
                             }
                             catch { }
                         }
@@ -758,17 +744,17 @@ namespace Scheduler.Service
                     for (int i = 0; i < Models.Count; i++)
                     {
                         var tempModel = Models[i];
-                        foreach (var temp in properties)
+                        foreach (var property in properties)
                         {                            
-                            var tempp = (PropertyInfo)tempModel.GetType().GetProperty(temp.Name);
-                            if (checkIncludeProperty(tempp, tempModel))
+                            var modelProperty = tempModel.GetType().GetProperty(property.Name);
+                            if (checkIncludeProperty(modelProperty, tempModel))
                             {
-                                var value = tempModel.GetType().GetProperty(temp.Name).GetValue(tempModel, null);
+                                var value = tempModel.GetType().GetProperty(property.Name).GetValue(tempModel, null);
                                 try
                                 {
                                     // This index suffix must match the one added when the update
                                     // text was built.
-                                    command.Parameters.AddWithValue(GetBindData(temp.Name)+i.ToString(), value);
+                                    command.Parameters.AddWithValue(GetBindData(property.Name)+i.ToString(), value);
                                 }
                                 catch { }
                             }                            

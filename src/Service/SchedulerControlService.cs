@@ -53,10 +53,9 @@ namespace Scheduler.Service
         /// <param name="JobName">Name of the job.</param>
         public static SchedulerJob GetExistingJobActiveModel(string JobName)
         {
-            List<SchedulerJob> JobDetails = Utility.ReadJsonFromFile<List<SchedulerJob>>(SchedulerControlFullPath);
+            List<SchedulerJob> jobs = Utility.ReadJsonFromFile<List<SchedulerJob>>(SchedulerControlFullPath);
             // Returns null when no stored job has this exact name.
-            var result = JobDetails.FirstOrDefault(x => x.JobName == JobName);
-            return result;
+            return jobs.FirstOrDefault(x => x.JobName == JobName);
         }
 
         /// <summary>
@@ -87,7 +86,7 @@ namespace Scheduler.Service
                 // rewritten from the current models alone.
                 if (ExistedModels != null && ExistedModels.Count > 0)
                 {
-                    var ExistedJobNames = ExistedModels?.Select(x => x.JobName);
+                    var ExistedJobNames = ExistedModels.Select(x => x.JobName);
                     // New jobs are added before stale ones are removed, so a job missing from the
                     // file starts with the Active value its current model carries, while jobs
                     // already stored keep theirs.

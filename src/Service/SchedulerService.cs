@@ -124,8 +124,7 @@ namespace Scheduler.Service
                     {
                         if (JobDetail == null)
                         {
-                            JobWithType JobInstanceWithParam = InitJobDetails[JobActiveModel.JobName];
-                            ToBeAdded.Add(JobInstanceWithParam);
+                            ToBeAdded.Add(InitJobDetails[JobActiveModel.JobName]);
                         }
                     }
                     else
@@ -152,12 +151,12 @@ namespace Scheduler.Service
             JobsServices.ForEach(jobsService =>
             {
                 var AllJobsToBeScheduled = jobsService.GetJobsToBeScheduled();
-                var jobName = AllJobsToBeScheduled.Select(x => x.JobName);
+                var jobNames = AllJobsToBeScheduled.Select(x => x.JobName);
                 // Each extra job service owns the Quartz group named after its job type. Keys in
                 // that group that the service no longer returns are deleted.
                 List<JobKey> jobKeys = scheduler.GetJobKeys(GroupMatcher<JobKey>.GroupEquals(jobsService.TypeOfJob.Name)).Result.ToList();
-                List<JobKey> jobNamesToBeDeleted = jobKeys.Where(x => !jobName.Contains(x.Name)).ToList();
-                scheduler.DeleteJobs(jobNamesToBeDeleted).Wait();
+                List<JobKey> jobKeysToBeDeleted = jobKeys.Where(x => !jobNames.Contains(x.Name)).ToList();
+                scheduler.DeleteJobs(jobKeysToBeDeleted).Wait();
                 // A job is queued when it is flagged as updated or has no key in the group yet.
                 // jobKeys was read before the delete, so the check is not affected by it.
                 var TobeUpdatedJobs = AllJobsToBeScheduled.Where(x => x.IsUpdated || !jobKeys.Contains(x.GetJobKey())).ToList();
@@ -231,11 +230,11 @@ namespace Scheduler.Service
         {
             ServerManager serverManager = new ServerManager();
 
-            ApplicationPoolCollection appool = serverManager.ApplicationPools;
+            ApplicationPoolCollection appPools = serverManager.ApplicationPools;
 
             // The pool is found by an exact, case-sensitive name match. If no pool has that name,
             // pool is null and IIS counts as not started.
-            ApplicationPool pool = appool.Where(w => w.Name == "Ixrolin").FirstOrDefault();
+            ApplicationPool pool = appPools.Where(w => w.Name == "Ixrolin").FirstOrDefault();
 
             ObjectState? state = pool?.State;
             if (state == ObjectState.Started)
@@ -247,8 +246,8 @@ namespace Scheduler.Service
         {
             using WebClient wc = new WebClient();
 
-            ProxyVM pr = RCMService.GetProxyServerDetails();
-            if (pr.ProxyEnabled)
+            ProxyVM proxy = RCMService.GetProxyServerDetails();
+            if (proxy.ProxyEnabled)
             {
                 // A proxy is used only when the stored proxy settings have it enabled. Otherwise
                 // WebClient uses its default proxy settings.
@@ -258,8 +257,7 @@ namespace Scheduler.Service
 
             var content = wc.DownloadString(Utility.CentralRCCPUrl);
             // The page is lowercased, so the marker text matches regardless of case.
-            bool IsContain = content.ToLower().Contains("portal login");
-            return IsContain;
+            return content.ToLower().Contains("portal login");
 
         }
 

@@ -54,10 +54,10 @@ namespace Scheduler.Service
             var logmethod = Utility.GetCurrentMethodName(1);
             try
             {
-                var fParamLogPath = JobLogDir + functionName + "Log.json";
+                var functionLogPath = JobLogDir + functionName + "Log.json";
                 // A missing or unreadable file yields null, which starts a new history rather than
                 // failing.
-                List<ResponseVM> LogData = Utility.ReadJsonFromFile<List<ResponseVM>>(fParamLogPath);
+                List<ResponseVM> LogData = Utility.ReadJsonFromFile<List<ResponseVM>>(functionLogPath);
                 if (LogData == null) LogData = new List<ResponseVM>();
 
                 // The new entry is added before the 30-day filter, so an entry whose Date is
@@ -72,7 +72,7 @@ namespace Scheduler.Service
                 // Newest first, so the most recent run is at the top of the file.
                 LogData = LogData.OrderByDescending(x => x.Date).ToList();
 
-                Utility.WriteJson(fParamLogPath, LogData);
+                Utility.WriteJson(functionLogPath, LogData);
             }
             catch (Exception ex)
             {
@@ -89,13 +89,13 @@ namespace Scheduler.Service
             var logmethod = Utility.GetCurrentMethodName(1);
             try
             {
-                var fParamLogDir = JobLogDir + functionName + @"\";
-                var fParamLogPath = fParamLogDir + "Log-" + DateTime.UtcNow.ToString(@"yyyy-MM-dd-HH-mm-ss") + ".json";
-                Utility.CreateMultipleDirectoryIfNotExists(fParamLogDir);
+                var functionLogDir = JobLogDir + functionName + @"\";
+                var functionLogPath = functionLogDir + "Log-" + DateTime.UtcNow.ToString(@"yyyy-MM-dd-HH-mm-ss") + ".json";
+                Utility.CreateMultipleDirectoryIfNotExists(functionLogDir);
                 // Files older than 30 days are cleaned up before the new file is written, so the
                 // folder holds about a month of runs.
-                Utility.CleanUpOldFileByDays(fParamLogDir, 30, 0);
-                Utility.WriteJson(fParamLogPath, log);
+                Utility.CleanUpOldFileByDays(functionLogDir, 30, 0);
+                Utility.WriteJson(functionLogPath, log);
             }
             catch (Exception ex)
             {
@@ -149,7 +149,7 @@ namespace Scheduler.Service
             var result = new ResponseVM();
             try
             {
-                var dbjl = new DatabaseJobLog(functionName, log);
+                var jobLog = new DatabaseJobLog(functionName, log);
                 // On the central server the local post is skipped and only the central post runs.
                 if (Utility.ServerGUID != Constant.TORTELIOServerGUID)
                 {
@@ -159,7 +159,7 @@ namespace Scheduler.Service
                     {
                         result = Utility.PostUsingAPICall<ResponseVM>(
                             Utility.RCCPUrl + @"/api/action/CreateDatabaseJobLog",
-                            new List<DatabaseJobLog> { dbjl });
+                            new List<DatabaseJobLog> { jobLog });
                     }
                     catch (Exception ex)
                     {
@@ -171,7 +171,7 @@ namespace Scheduler.Service
                 // records the error message on the result.
                 result = Utility.PostUsingAPICall<ResponseVM>(
                     Utility.CentralRCCPUrl + @"/api/action/CreateDatabaseJobLog",
-                    new List<DatabaseJobLog> { dbjl });
+                    new List<DatabaseJobLog> { jobLog });
 
             }
             catch (Exception ex)
@@ -193,13 +193,12 @@ namespace Scheduler.Service
             {
                 var jobDetail = scheduler.GetJobDetail(jobkey).Result;
                 IList<ITrigger> triggers = scheduler.GetTriggersOfJob(jobkey).Result.ToList();
-                var jobWithTypes = triggers.Select(jobTrigger =>
+                return triggers.Select(jobTrigger =>
                 {
                     // Job names follow the form alias_data. The text before the first underscore
                     // is dropped, and the rest is rejoined as job data. For example, "12_34_5"
                     // gives the data "34_5", and "12" gives null.
                     var splitKey = jobkey.Name.Split('_').ToList();
-                    var jobAlias = splitKey[0];
                     splitKey.RemoveAt(0);
                     string jobData = splitKey.Count() > 0 ? VariableExtension.Join(splitKey, "_") : null;
                     string cron = null;
@@ -212,7 +211,6 @@ namespace Scheduler.Service
                     }
                     return JobWithType.Create(jobDetail.JobType, cron, jobData);
                 }).ToList();
-                return jobWithTypes;
             });
             Utility.WriteJson(Utility.LogDirectory + @"AllJobScheduled.json", allJobScheduled);
         }

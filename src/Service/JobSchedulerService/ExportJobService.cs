@@ -26,37 +26,37 @@ namespace Scheduler.Service.JobSchedulerService
         {
             var result = SQLService.GetModelsFromRCCP<AutoExportSettings>();
 
-            var jobs = result.Select(ExportJob =>
+            var jobs = result.Select(exportSetting =>
             {
                 string cron;
                 // Frequency is stored as an int matching ExportReportFrequencyEnum. Unknown values
                 // get an empty cron and are filtered out below.
-                switch (ExportJob.Frequency)
+                switch (exportSetting.Frequency)
                 {
                     case (int)ExportReportFrequencyEnum.Daily:
-                        cron = CronTool.AtTimeEveryDay(ExportJob.SendTime.Hour, ExportJob.SendTime.Minute);
+                        cron = CronTool.AtTimeEveryDay(exportSetting.SendTime.Hour, exportSetting.SendTime.Minute);
                         break;
                     case (int)ExportReportFrequencyEnum.Weekly:
-                        cron = CronTool.AtTimeEveryWeek(ExportJob.exportDay.ParseToEnum<DayOfWeek>(), ExportJob.SendTime.Hour, ExportJob.SendTime.Minute);
+                        cron = CronTool.AtTimeEveryWeek(exportSetting.exportDay.ParseToEnum<DayOfWeek>(), exportSetting.SendTime.Hour, exportSetting.SendTime.Minute);
 
                         break;
                     case (int)ExportReportFrequencyEnum.Hourly:
-                        cron = CronTool.AtTimeEveryHour(ExportJob.SendTime.Minute);
+                        cron = CronTool.AtTimeEveryHour(exportSetting.SendTime.Minute);
                         break;
                     case (int)ExportReportFrequencyEnum.Monthly:
                         // Monthly exports run on day 1 of each month.
-                        cron = CronTool.AtDateTimeEveryMonth(1, ExportJob.SendTime.Hour, ExportJob.SendTime.Minute);
+                        cron = CronTool.AtDateTimeEveryMonth(1, exportSetting.SendTime.Hour, exportSetting.SendTime.Minute);
                         break;
                     default:
                         cron = "";
                         break;
                 }
-                // The job name is CompanyId_ID, so WriteAllQuartzJobLog records ID as the job
-                // data.
-                var jobWithType = JobWithType.Create(TypeOfJob, cron, ExportJob.CompanyId + "_" + ExportJob.ID, TimeZoneInfo.Utc).UsingParams("JobId", ExportJob.ID);
+                // The job name is ExportJob_CompanyId_ID, so WriteAllQuartzJobLog records
+                // CompanyId_ID as the job data.
+                var jobWithType = JobWithType.Create(TypeOfJob, cron, exportSetting.CompanyId + "_" + exportSetting.ID, TimeZoneInfo.Utc).UsingParams("JobId", exportSetting.ID);
                 // Jobs edited within the last 15 minutes are flagged as updated, which compares
                 // UpdatedDateTime against UTC.
-                jobWithType.IsUpdated = ExportJob.UpdatedDateTime.AddMinutes(15) >= DateTime.UtcNow;
+                jobWithType.IsUpdated = exportSetting.UpdatedDateTime.AddMinutes(15) >= DateTime.UtcNow;
                 return jobWithType;
             }).Where(x => x.Schedule.IsNotNullOrWhiteSpace()).ToList();
 

@@ -25,34 +25,34 @@ namespace Scheduler.Service.JobSchedulerService
         {
             var result = SQLService.GetModelsFromRCCP<AutoImportSettings>();
 
-            var jobs = result.Select(ImportJob =>
+            var jobs = result.Select(importSetting =>
             {
 
                 // Any frequency other than the four handled here leaves cron empty, and the Where
                 // below then drops that setting.
                 var cron = "";
-                switch (ImportJob.frequency)
+                switch (importSetting.frequency)
                 {
                     case "Daily":
-                        cron = CronTool.AtTimeEveryDay(ImportJob.ImportDateTime.Hour, ImportJob.ImportDateTime.Minute);
+                        cron = CronTool.AtTimeEveryDay(importSetting.ImportDateTime.Hour, importSetting.ImportDateTime.Minute);
                         break;
                     case "Weekly":
                         // ImportDay must parse to a DayOfWeek name.
-                        cron = CronTool.AtTimeEveryWeek(ImportJob.ImportDay.ParseToEnum<System.DayOfWeek>(), ImportJob.ImportDateTime.Hour, ImportJob.ImportDateTime.Minute);
+                        cron = CronTool.AtTimeEveryWeek(importSetting.ImportDay.ParseToEnum<System.DayOfWeek>(), importSetting.ImportDateTime.Hour, importSetting.ImportDateTime.Minute);
                         break;
                     case "Hourly":
-                        cron = CronTool.AtTimeEveryHour(ImportJob.ImportDateTime.Minute);
+                        cron = CronTool.AtTimeEveryHour(importSetting.ImportDateTime.Minute);
                         break;
                     case "Monthly":
                         // Monthly imports run on day 1 of each month at the configured hour and
                         // minute.
-                        cron = CronTool.AtDateTimeEveryMonth(1, ImportJob.ImportDateTime.Hour, ImportJob.ImportDateTime.Minute);
+                        cron = CronTool.AtDateTimeEveryMonth(1, importSetting.ImportDateTime.Hour, importSetting.ImportDateTime.Minute);
                         break;
                 }
 
-                // The job name is CompanyId_ID, and the JobId parameter carries the setting ID to
-                // the job.
-                return JobWithType.Create(TypeOfJob, cron, ImportJob.CompanyId + "_" + ImportJob.ID, System.TimeZoneInfo.Utc).UsingParams("JobId", ImportJob.ID);
+                // The job name is ImportJob_CompanyId_ID, and the JobId parameter carries the setting
+                // ID to the job.
+                return JobWithType.Create(TypeOfJob, cron, importSetting.CompanyId + "_" + importSetting.ID, System.TimeZoneInfo.Utc).UsingParams("JobId", importSetting.ID);
             }).Where(x=>x.Schedule.IsNotNullOrWhiteSpace()).ToList();
             // The log file is written before the debug check, so it shows what would be scheduled
             // even in debug builds.

@@ -26,15 +26,15 @@ namespace Scheduler.Service.JobSchedulerService
         {
             var result = SQLService.GetModelsFromRCCP<ScheduledReport>(whereClause: "Active = 1");
 
-            var jobs = result.Select(ReportJob =>
+            var jobs = result.Select(report =>
             {
                 // Every report is daily at its SendTime, down to the second, read as UTC.
-                var cron = CronTool.AtTimeEveryDay(ReportJob.SendTime.Hour, ReportJob.SendTime.Minute, ReportJob.SendTime.Second);
+                var cron = CronTool.AtTimeEveryDay(report.SendTime.Hour, report.SendTime.Minute, report.SendTime.Second);
 
-                var jobWithType = JobWithType.Create(TypeOfJob, cron, ReportJob.ID.ToString(), System.TimeZoneInfo.Utc).UsingParams("JobId", ReportJob.ID);
+                var jobWithType = JobWithType.Create(TypeOfJob, cron, report.ID.ToString(), System.TimeZoneInfo.Utc).UsingParams("JobId", report.ID);
                 // Reports changed in the last 15 minutes are flagged as updated. Date_Changed is
                 // compared against UTC.
-                jobWithType.IsUpdated = ReportJob.Date_Changed.AddMinutes(15) >= System.DateTime.UtcNow;
+                jobWithType.IsUpdated = report.Date_Changed.AddMinutes(15) >= System.DateTime.UtcNow;
                 return jobWithType;
             }).Where(x => x.Schedule.IsNotNullOrWhiteSpace()).ToList();
             Utility.WriteJson(ScheduledEmailLogFilePath, jobs);

@@ -28,17 +28,17 @@ namespace Scheduler.Service.JobSchedulerService
             // The filter is passed as raw SQL text.
             var result = SQLService.GetModelsFromRCCP<NotificationTriggerModel>(whereClause: "Type = 'OccupancyThreshold' and IsActive = 1");
 
-            var jobs = result.Select(ReportJob =>
+            var jobs = result.Select(trigger =>
             {
                 // Every trigger gets the same fixed cron from EverySecond(5), whatever its own
                 // settings.
                 var cron = CronTool.EverySecond(5);
 
-                var allocatedJob = JobWithType.Create(TypeOfJob, cron, ReportJob.Id.ToString(), System.TimeZoneInfo.Utc).UsingParams("JobId", ReportJob.Id);
+                var jobWithType = JobWithType.Create(TypeOfJob, cron, trigger.Id.ToString(), System.TimeZoneInfo.Utc).UsingParams("JobId", trigger.Id);
                 // A trigger counts as updated when it changed in the last 15 minutes.
                 // UpdatedDateTime must be UTC for this comparison to hold.
-                allocatedJob.IsUpdated = ReportJob.UpdatedDateTime.AddMinutes(15) >= System.DateTime.UtcNow;
-                return allocatedJob;
+                jobWithType.IsUpdated = trigger.UpdatedDateTime.AddMinutes(15) >= System.DateTime.UtcNow;
+                return jobWithType;
             }).Where(x => x.Schedule.IsNotNullOrWhiteSpace()).ToList();
             Utility.WriteJson(NotificationAlertLogPath, jobs);
 
