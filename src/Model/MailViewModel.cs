@@ -95,8 +95,7 @@ namespace Scheduler.Model
             }
             if (mailServerViewModel == null)
             {
-                string methodstring = "SMTP_Config";
-                mailServerViewModel = SQLService.GetSystemSetting<MailServerViewModel>(methodstring);
+                mailServerViewModel = SQLService.GetSystemSetting<MailServerViewModel>("SMTP_Config");
             }
             // A system setting with SMTPUse off is dropped here, so only the config values are
             // used then.

@@ -73,17 +73,17 @@ namespace Scheduler.Model
             return new ResponseVM(true, message);
         }
         
-        public static ResponseVM CreateFail(string message, Exception ExceptionJson = null)
+        public static ResponseVM CreateFail(string message, Exception exception = null)
         {
-            return new ResponseVM(false, message, ExceptionJson);
+            return new ResponseVM(false, message, exception);
         }
 
         /// <summary>
         /// Throws NullReferenceException if the exception is null.
         /// </summary>
-        public static ResponseVM CreateFail(Exception ExceptionJson)
+        public static ResponseVM CreateFail(Exception exception)
         {
-            return new ResponseVM(false, ExceptionJson.Message, ExceptionJson);
+            return new ResponseVM(false, exception.Message, exception);
         }
 
         public string GetLogText()

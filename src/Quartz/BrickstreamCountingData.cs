@@ -138,13 +138,11 @@ namespace Scheduler.Quartz
                             // pending copy for reading and archiving later.
                             directoryItem.FullPath = MovePendingFilesToSeparateFolder(directoryItem, pendingFilesDirectory);
 
-                            // This value is always overwritten below. The serial really comes from
-                            // the sixth dot-separated field with its dashes removed, e.g.
-                            // "AB-12-CD" becomes "AB12CD".
-                            var serial = nameoffile.Substring(nameoffile.Length - 17);
-                            var daatext = nameoffile.Split('.');
-                            var result = daatext[5].Split('-');
-                            serial = string.Join("", result);
+                            // The serial is the sixth dot-separated field with its dashes removed,
+                            // e.g. "AB-12-CD" becomes "AB12CD".
+                            var nameFields = nameoffile.Split('.');
+                            var serialParts = nameFields[5].Split('-');
+                            var serial = string.Join("", serialParts);
                             directoryItem.BrickstreamSerial = serial;
                             brickstreamFiles.Add(directoryItem);
                         }
@@ -194,13 +192,13 @@ namespace Scheduler.Quartz
         /// Returns the .dat entries under a directory at any depth. Unlike the top level, files
         /// here are not moved to a pending folder.
         /// </summary>
-        private static List<DirectoryItem> GetDirectoryInformation(string Directory)
+        private static List<DirectoryItem> GetDirectoryInformation(string directoryPath)
         {
             List<DirectoryItem> fileList = new List<DirectoryItem>();
-            DirectoryInfo Dir = new DirectoryInfo(Directory + @"\");
-            DirectoryInfo[] directories = Dir.GetDirectories();
+            DirectoryInfo directory = new DirectoryInfo(directoryPath + @"\");
+            DirectoryInfo[] directories = directory.GetDirectories();
 
-            var files = Dir.GetFiles();
+            var files = directory.GetFiles();
             foreach (var folder in directories)
             {
                 var isDirectory = false;
@@ -251,10 +249,9 @@ namespace Scheduler.Quartz
                     string nameoffile = directoryItem.Name.Substring(0, (directoryItem.Name.Length - 4));
                     if (nameoffile.Length > 17 && nameoffile.Split('.').Length > 5)
                     {
-                        var serial = nameoffile.Substring(nameoffile.Length - 17);
-                        var daatext = nameoffile.Split('.');
-                        var result = daatext[5].Split('-');
-                        serial = string.Join("", result);
+                        var nameFields = nameoffile.Split('.');
+                        var serialParts = nameFields[5].Split('-');
+                        var serial = string.Join("", serialParts);
                         directoryItem.BrickstreamSerial = serial;
                         fileList.Add(directoryItem);
                     }
@@ -320,20 +317,20 @@ namespace Scheduler.Quartz
                                     continue;
                                 // The expected layout is pipe-separated, with the timestamp in
                                 // field 6 and the in and out counts in fields 7 and 8.
-                                var getRawvalue = readLine.Split('|');
+                                var fields = readLine.Split('|');
                                 if (readLine.Count() > 0)
                                 {
                                     DateTime newDateTime;
                                     // A line without a timestamp in field 6, such as a header, is
                                     // skipped.
-                                    if (getRawvalue.Length < 9 || !DateTime.TryParseExact(getRawvalue[6].Trim(), "MM/dd/yyyy HH:mm:ss", System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.None, out newDateTime))
+                                    if (fields.Length < 9 || !DateTime.TryParseExact(fields[6].Trim(), "MM/dd/yyyy HH:mm:ss", System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.None, out newDateTime))
                                         continue;
                                     // Only values stamped on the hour are kept, e.g. 10:00:00 is
                                     // kept and 10:15:00 is skipped.
                                     if (newDateTime.Minute != 0)
                                         continue;
-                                    dataPoint.invalue = Convert.ToInt32(getRawvalue[7]);
-                                    dataPoint.outvalue = Convert.ToInt32(getRawvalue[8]);
+                                    dataPoint.invalue = Convert.ToInt32(fields[7]);
+                                    dataPoint.outvalue = Convert.ToInt32(fields[8]);
                                     dataPoint.LocalTime = newDateTime;
                                     // A duplicate hour, whether from the same file or another file
                                     // of the same serial, keeps the larger of each count.

@@ -27,8 +27,7 @@ namespace Scheduler.Quartz
         /// </summary>
         private ResponseVM PerformExportJob()
         {
-            ResponseVM res = Utility.GetModelFromAPICall<ResponseVM>("https://portal.example/api/action/TriggerElvitraExport", true);
-            return res;
+            return Utility.GetModelFromAPICall<ResponseVM>("https://portal.example/api/action/TriggerElvitraExport", true);
         }
         #endregion
     }

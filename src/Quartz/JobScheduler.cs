@@ -16,11 +16,11 @@ namespace Scheduler.Quartz
     {
         async System.Threading.Tasks.Task IJob.Execute(IJobExecutionContext context)
         {
-            DirectoryInfo adminFolder = new DirectoryInfo(@"\brickstream-processed-backup\");
+            DirectoryInfo backupFolder = new DirectoryInfo(@"\brickstream-processed-backup\");
             //Remove data older than 6 month in Processed Backup
-            if (adminFolder.Exists)
+            if (backupFolder.Exists)
             {
-                DirectoryInfo[] folders = adminFolder.GetDirectories();
+                DirectoryInfo[] folders = backupFolder.GetDirectories();
 
                 foreach (DirectoryInfo folder in folders)
                 {
@@ -131,20 +131,20 @@ namespace Scheduler.Quartz
     {
         async System.Threading.Tasks.Task IJob.Execute(IJobExecutionContext context)
         {
-            var logPatt = GetType().Name;
+            var jobName = GetType().Name;
             try
             {
 
-                Helper.Utility.LogWriter(logPatt, Helper.LogAction.PerformJob, null, null, null);
+                Helper.Utility.LogWriter(jobName, Helper.LogAction.PerformJob, null, null, null);
 
                 // The call's result is ignored; only an exception is logged as a failure.
                 Helper.Utility.GetFromAPICall(Helper.Utility.RCCPUrl + "/api/action/PatchCounterFirstAllocationAndWarrantyDate");
 
-                Helper.Utility.LogWriter(logPatt, Helper.LogAction.PerformJobCompleted, null, null, null);
+                Helper.Utility.LogWriter(jobName, Helper.LogAction.PerformJobCompleted, null, null, null);
             }
             catch (Exception ex)
             {
-                Helper.Utility.LogWriter(logPatt, Helper.LogAction.Exception, ex, null, null);
+                Helper.Utility.LogWriter(jobName, Helper.LogAction.Exception, ex, null, null);
             }
         }
     }

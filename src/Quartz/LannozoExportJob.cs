@@ -28,8 +28,7 @@ namespace Scheduler.Quartz
         /// </summary>
         private ResponseVM PerformLannozoExportJob()
         {
-            ResponseVM res = Utility.GetModelFromAPICall<ResponseVM>("https://portal.example/api/action/TriggerLannozoExport", true);
-            return res;
+            return Utility.GetModelFromAPICall<ResponseVM>("https://portal.example/api/action/TriggerLannozoExport", true);
         }
         #endregion
     }

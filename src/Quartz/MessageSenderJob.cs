@@ -52,8 +52,7 @@ namespace Scheduler.Quartz
 
             // Always reports success; individual failures are recorded on each queue entry
             // instead.
-            ResponseVM res = ResponseVM.CreateSuccess();
-            return res;
+            return ResponseVM.CreateSuccess();
         }
 
         /// <summary>

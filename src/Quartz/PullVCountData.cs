@@ -33,8 +33,7 @@ namespace Scheduler.Quartz
             // Read before this run writes any log, so it reflects the previous run; with no such
             // log yet, as on a fresh install, it is now and no gap is queued.
             var lastRun = getLastRun();
-            var methodName = GetType().Name;
-            Utility.LogWriter(methodName);
+            Utility.LogWriter(GetType().Name);
 
             //get the daily counting data from VCount
             Utility.WriteLog("Starting to pull data from V-Count", "PullVCountData", "MiscLogs");
@@ -55,10 +54,10 @@ namespace Scheduler.Quartz
                     {
                         Proxy = RCMService.GetProxyServer()
                     };
-                    var webClient = new HttpClient(HttpClientHandler);
-                    webClient.Timeout = TimeSpan.FromMinutes(50);
+                    var httpClient = new HttpClient(HttpClientHandler);
+                    httpClient.Timeout = TimeSpan.FromMinutes(50);
 
-                    var response = await webClient.GetAsync(credentialURL);
+                    var response = await httpClient.GetAsync(credentialURL);
 
                     resultString = await response.Content.ReadAsStringAsync();
 
@@ -72,7 +71,7 @@ namespace Scheduler.Quartz
                     }
 
                     // This only checks that the counting service answers; the body is not read.
-                    response = await webClient.GetAsync(deviceApi);
+                    response = await httpClient.GetAsync(deviceApi);
 
                     if (response.StatusCode.ToString().ToLower() != "ok")
                     {
@@ -90,12 +89,12 @@ namespace Scheduler.Quartz
                 //Iterate credentials in credentialList
                 foreach (var credential in credentials)
                 {
-                    TimeZoneInfo companyTime = TimeZoneInfo.FindSystemTimeZoneById(credential.Timezone);
+                    TimeZoneInfo companyTimeZone = TimeZoneInfo.FindSystemTimeZoneById(credential.Timezone);
                     DateTime currentSystemTime = System.DateTime.Now;
                     // Converts to the company's zone, then steps back one hour so the finished
                     // hour is requested, not the one in progress. For example, server 14:37
                     // becoming 09:37 company time gives 08:00.
-                    DateTime convertedSystemTime = TimeZoneInfo.ConvertTime(currentSystemTime, companyTime).AddHours(-1);
+                    DateTime convertedSystemTime = TimeZoneInfo.ConvertTime(currentSystemTime, companyTimeZone).AddHours(-1);
                     // Drops minutes and seconds so the value equals an hourly TimeFormatted
                     // exactly in the filter below.
                     DateTime convertedCompanyTime = new DateTime(convertedSystemTime.Year, convertedSystemTime.Month, convertedSystemTime.Day, convertedSystemTime.Hour, 0, 0);
@@ -282,9 +281,9 @@ namespace Scheduler.Quartz
                                 };
 
                                 var paddedSerial = PadSerial(dataInfo[0]);
-                                var webClient = new HttpClient(HttpClientHandler);
-                                webClient.Timeout = TimeSpan.FromMinutes(50);
-                                var response = await webClient.GetAsync(apiURL + @"GetCompanyCodeBySerial?serial=" + paddedSerial);
+                                var httpClient = new HttpClient(HttpClientHandler);
+                                httpClient.Timeout = TimeSpan.FromMinutes(50);
+                                var response = await httpClient.GetAsync(apiURL + @"GetCompanyCodeBySerial?serial=" + paddedSerial);
 
 
                                 responseString = await response.Content.ReadAsStringAsync();
@@ -378,10 +377,10 @@ namespace Scheduler.Quartz
 
         public DateTime GetConvertedCompanyTime(string companyTimezone, DateTime serverTime)
         {
-            TimeZoneInfo companyTime = TimeZoneInfo.FindSystemTimeZoneById(companyTimezone);
+            TimeZoneInfo companyTimeZone = TimeZoneInfo.FindSystemTimeZoneById(companyTimezone);
             // Same shift as the first pass: company zone minus one hour, cut to the hour. For
             // example, 2000-01-01 12:00 server time becoming 07:00 gives 06:00.
-            DateTime convertedSystemTime = TimeZoneInfo.ConvertTime(serverTime, companyTime).AddHours(-1);
+            DateTime convertedSystemTime = TimeZoneInfo.ConvertTime(serverTime, companyTimeZone).AddHours(-1);
             return new DateTime(convertedSystemTime.Year, convertedSystemTime.Month, convertedSystemTime.Day, convertedSystemTime.Hour, 0, 0);
 
         }

@@ -15,8 +15,6 @@ namespace Scheduler.Quartz
 
         public ResponseVM SchedulerHeartBeatFunc()
         {
-            Exception lastException = null;
-
             string serverguid = Utility.ServerGUID;
             string version = Utility.GetSchedulerVersion();
 
@@ -24,9 +22,8 @@ namespace Scheduler.Quartz
             // database sizes.
             DatabaseInformationVM dbInfoVM = GetDBInformation();
             ResponseVM resp = Utility.PostUsingAPICall<ResponseVM>(Utility.CentralRCCPUrl + "/api/action/SchedulerHeartBeat?serverguid=" + serverguid + "&version=" + version, dbInfoVM);
-            // Nothing ever assigns lastException, so this always clears ExceptionObj on the
-            // response.
-            resp.ExceptionObj = lastException;
+            // This always clears ExceptionObj on the response.
+            resp.ExceptionObj = null;
             return resp;
         }
 

@@ -43,8 +43,7 @@ namespace Scheduler.Quartz
             });
 
             // Always reports success; per-entry failures are stored on the entries.
-            ResponseVM res = ResponseVM.CreateSuccess();
-            return res;
+            return ResponseVM.CreateSuccess();
         }
 
         private List<EmailQueueModel> GetUnsentEmailQueueModel()

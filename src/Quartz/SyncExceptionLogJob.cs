@@ -21,8 +21,7 @@ namespace Scheduler.Quartz
             // "Local" are left out.
             List<AllServerExceptionLog> exceptionLogs = SQLService.GetListFromRCCPQuery<AllServerExceptionLog>("Select convert(date, OccuredDateTime) as OccuredDateTime, @ServerGUID AS ServerGUID, Method, ExceptionType, COUNT(*) as ErrorCount, max(OccuredDateTime) as LastOccuredDateTime from ExceptionLogs where Method not like '%Local%' and OccuredDateTime >= "+SQLService.GetSQLDateFromUTCDate(-1)+"group by Method, ExceptionType, convert(date, OccuredDateTime) ", new Dictionary<string, object> { { "@ServerGUID", Utility.ServerGUID } });
             // The list can be empty when no errors were logged since the cutoff.
-            ResponseVM resp = Utility.PostUsingAPICall<ResponseVM>(Utility.CentralRCCPUrl + "/api/action/CreateAllServerExceptionLog", exceptionLogs);
-            return resp;
+            return Utility.PostUsingAPICall<ResponseVM>(Utility.CentralRCCPUrl + "/api/action/CreateAllServerExceptionLog", exceptionLogs);
         }
     }
 }

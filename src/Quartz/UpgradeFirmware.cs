@@ -36,18 +36,18 @@ namespace Scheduler.Quartz
                     return;
                 }
 
-                var obj = JsonConvert.DeserializeObject<List<upgradeFirmwareViewModel>>(counterFirmwareReleaseConfigJson);
+                var firmwareReleaseConfigs = JsonConvert.DeserializeObject<List<upgradeFirmwareViewModel>>(counterFirmwareReleaseConfigJson);
                 // If the JSON array is empty this is null, and the background task then fails and
                 // only logs the error.
-                var counterFirmwareReleaseData = obj.FirstOrDefault();
+                var counterFirmwareReleaseData = firmwareReleaseConfigs.FirstOrDefault();
                 var resultCode = "";
                 // The task is not awaited, so Execute returns and logs "ended" before the request
                 // finishes.
                 Task.Run(async () =>
                 {
                     var HttpClientHandler = new HttpClientHandler { Proxy = RCMService.GetProxyServer() };
-                    using var hc = new HttpClient(HttpClientHandler);
-                    hc.Timeout = TimeSpan.FromMinutes(50);
+                    using var httpClient = new HttpClient(HttpClientHandler);
+                    httpClient.Timeout = TimeSpan.FromMinutes(50);
 
                     try
                     {
@@ -57,7 +57,7 @@ namespace Scheduler.Quartz
                         // The portal's own host name is passed along as serverAddress.
                         var properURL = string.Format("{0}/Api/Action/firmwareAutomation?upgradeCount={1}&isBetaRelease={2}&counterCameraType={3}&serverAddress={4}", url,
                             counterFirmwareReleaseData.upgradeCount, counterFirmwareReleaseData.isBetaRelease, counterFirmwareReleaseData.counterCameraType, hostname);
-                        resultCode = hc.GetStringAsync(properURL).Result;
+                        resultCode = httpClient.GetStringAsync(properURL).Result;
                         Utility.WriteLog(" Upgrade Firmware ended. StatusCode:" + resultCode, "UpgradeFirmware", "MiscLogs");
                     }
                     catch (Exception e)

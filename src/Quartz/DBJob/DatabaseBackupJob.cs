@@ -114,14 +114,14 @@ namespace Scheduler.Quartz.DBJob
 				var bcpTableFilePath = Utility.RCCPRoot() + @"RccpBackup\Tools\dbBackupTable.bat";
 				Utility.WriteToFileCreateNew(bcpTableFilePath, tableBatchExtraction,Encoding.ASCII);
 				// The batch file must finish before the .dat files exist for zipping.
-				Utility.TriggerProcess(Utility.RCCPRoot() + @"RccpBackup\Tools\dbBackupTable.bat", true);
+				Utility.TriggerProcess(bcpTableFilePath, true);
 
 				string dbTableInserterScript = thisDBBackupDir + "ServerDBRestoreScript_" + todayDateTimeString + ".txt";
 				Utility.WriteToFileCreateNew(dbTableInserterScript, new[] { dbCreationScript, restoreScript, InsertBackupScript });
 
 				Utility.CopyFileToDirectoryIfExists(bcpTableFilePath, thisDBBackupDir);
 
-				// 4. Get files in directory
+				// Get files in directory
 				var dirPath = thisDBBackupDir;
 				var searchPattern = "*.dat";
 				var dirInfo = Utility.GetFilesInDirectory(dirPath, searchPattern);
@@ -129,7 +129,7 @@ namespace Scheduler.Quartz.DBJob
 				Utility.CopyFileToDirectoryIfExists(Utility.RCCPRoot() + "web.config", thisDBBackupDir);
 				Utility.CopyFileToDirectoryIfExists(Utility.RCCPRoot() + @"\FootfallCam\Superbug\TORTELIO_WinSvc.exe.config", thisDBBackupDir);
 
-				//5. Zip
+				// Zip
 				var zipFileName = (Utility.ServerName + "_backup_" + todayDateTimeString) + ".ZIP";
 				string zipFileFullPath = backupZIPFileDir + zipFileName;
 				// Removing an old zip of the same name first stops CreateFromDirectory from
@@ -149,12 +149,12 @@ namespace Scheduler.Quartz.DBJob
 						backupFileName = zipFileName,
 					};
 
-					var ifUploadWasSuccessfull = UploadBackupFile(backupFileInfo);
+					var uploaded = UploadBackupFile(backupFileInfo);
 
 					// Runs even when this upload failed, so earlier missing zips are still
 					// retried.
 					ResyncBackupFolder();
-					if (!ifUploadWasSuccessfull)
+					if (!uploaded)
 					{
 						throw new Exception("Upload Failed");
 					}
@@ -182,20 +182,20 @@ namespace Scheduler.Quartz.DBJob
 		public void ResyncBackupFolder()
 		{
 			//Get from Central Server
-			string doesServerHasFile = Utility.CentralRCCPUrl + "/Api/Action/GetCentralServerBackupFileList?sUID=" + Utility.ServerGUID + "&trigger=superbug";
+			string backupFileListUrl = Utility.CentralRCCPUrl + "/Api/Action/GetCentralServerBackupFileList?sUID=" + Utility.ServerGUID + "&trigger=superbug";
 
-			List<FFCCPBackupVM> CentralServerBackupFileObjectList = Utility.GetModelFromAPICall<List<FFCCPBackupVM>>(doesServerHasFile);
+			List<FFCCPBackupVM> CentralServerBackupFileObjectList = Utility.GetModelFromAPICall<List<FFCCPBackupVM>>(backupFileListUrl);
 
-			List<FFCCPBackupVM> myMissingFileInCentralServerOrFileToDelete = new List<FFCCPBackupVM>();
+			List<FFCCPBackupVM> filesMissingOnCentralServer = new List<FFCCPBackupVM>();
 			if (Directory.Exists(backupZIPFileDir))
 			{
-				var dinfo = new DirectoryInfo(backupZIPFileDir);
+				var zipFolder = new DirectoryInfo(backupZIPFileDir);
 				
-				var dirInfo = dinfo.GetFiles("*.ZIP");
+				var zipFiles = zipFolder.GetFiles("*.ZIP");
 				
-				if (dirInfo.Length > 0)
+				if (zipFiles.Length > 0)
 				{
-					myMissingFileInCentralServerOrFileToDelete = dirInfo.Select(f => new FFCCPBackupVM
+					filesMissingOnCentralServer = zipFiles.Select(f => new FFCCPBackupVM
 					{
 						backupFileName = f.Name,
 						backupDir = backupZIPFileDir,
@@ -203,7 +203,7 @@ namespace Scheduler.Quartz.DBJob
 					}).Where(x => !CentralServerBackupFileObjectList.Any(y => y.backupFileName == x.backupFileName && y.md5 == x.md5)).ToList();
 				}
 
-				myMissingFileInCentralServerOrFileToDelete.ForEach(reuploadZip =>
+				filesMissingOnCentralServer.ForEach(reuploadZip =>
 				{
 					UploadBackupFile(reuploadZip);
 				});
@@ -217,12 +217,12 @@ namespace Scheduler.Quartz.DBJob
 		/// </summary>
 		public bool UploadBackupFile(FFCCPBackupVM backupFile)
 		{
-			string baseUrl = Utility.CentralRCCPUrl + @"/Api/Action/UploadDBBackup?sID=" + Utility.ServerGUID
+			string uploadUrl = Utility.CentralRCCPUrl + @"/Api/Action/UploadDBBackup?sID=" + Utility.ServerGUID
 				+ "&companyCode=" + Utility.ServerName + "&md5=" + backupFile.md5
 				+ "&fileName=" + backupFile.backupFileName
 				+ "&trigger=superbug";
 			
-			bool uploadSuccessfull = false;
+			bool uploaded = false;
 			using (WebClient client = new WebClientWithTimeouts
 			{
 				Timeout = TimeSpan.FromHours(3)
@@ -237,11 +237,11 @@ namespace Scheduler.Quartz.DBJob
 				client.Headers.Add(HttpRequestHeader.ContentType, "application/json");
 				client.Encoding = Encoding.UTF8;
 				int retry = 0;
-				while (!uploadSuccessfull && retry < 20)
+				while (!uploaded && retry < 20)
 				{
 					try {
-						var result = client.UploadFile(baseUrl, backupFile.backupFilePath);
-						uploadSuccessfull = true;
+						client.UploadFile(uploadUrl, backupFile.backupFilePath);
+						uploaded = true;
 						// Setting the counter to 20 also ends the loop.
 						retry = 20; //exit loop
 					}
@@ -251,19 +251,19 @@ namespace Scheduler.Quartz.DBJob
 					}
 				}
 			}
-			return uploadSuccessfull;
+			return uploaded;
 		}
 		public void CleanUpCentralServerBackupFolder()
 		{
 			//Clean up Central Server
 			if (Directory.Exists(backupZIPFileDir))
 			{
-				var dinfo = new DirectoryInfo(backupZIPFileDir);
-				var dirInfo = dinfo.GetFiles("*.ZIP");
-				if (dirInfo.Length > 0)
+				var zipFolder = new DirectoryInfo(backupZIPFileDir);
+				var zipFiles = zipFolder.GetFiles("*.ZIP");
+				if (zipFiles.Length > 0)
 				{
 
-					var myRccpServerBackupList = dirInfo.Select(f => new FFCCPBackupVM
+					var myRccpServerBackupList = zipFiles.Select(f => new FFCCPBackupVM
 					{
 						backupFileName = f.Name
 					});

@@ -22,9 +22,9 @@ namespace Scheduler.Quartz.MISCJob
 			var response = new ResponseVM();
 			try
 			{
-				var innerFunctionName = GetType().Name;
+				var jobName = GetType().Name;
 				response = Utility.GetModelFromAPICall<ResponseVM>(Utility.RCCPUrl + "/api/action/PatchUsageTypeToCounterUsageConfiguration");
-				Utility.LogWriter(innerFunctionName, Utility.AlwaysWriteLogByCategory);
+				Utility.LogWriter(jobName, Utility.AlwaysWriteLogByCategory);
 			}
 			catch (Exception ex)
 			{

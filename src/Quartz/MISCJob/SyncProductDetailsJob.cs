@@ -23,9 +23,9 @@ namespace Scheduler.Quartz.MISCJob
 				// method is reached some other way.
 				if (Utility.IsCentralServer)
 				{
-					var innerFunctionName = GetType().Name;
+					var jobName = GetType().Name;
 					response = Utility.GetModelFromAPICall<ResponseVM>(Utility.RCCPUrl + "/api/action/SyncProductDetails");
-					Utility.LogWriter(innerFunctionName, Utility.AlwaysWriteLogByCategory);
+					Utility.LogWriter(jobName, Utility.AlwaysWriteLogByCategory);
 				}
 			}
 			catch (Exception ex)
